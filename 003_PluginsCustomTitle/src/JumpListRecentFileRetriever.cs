@@ -1,0 +1,312 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.TimeProviders;
+
+namespace Plugins.CustomTitle;
+
+/// <summary>
+/// Retrieves the most recently used files from the Jump List recent files.
+/// </summary>
+public class JumpListRecentFileRetriever
+{
+   private readonly TimeSpan _jumpListMaxAge;
+   private readonly TimeSpan _jumpListStaleAge;
+   private readonly string[] _filesToIgnore;
+   private readonly Dictionary<string, RecentFileRecord> _jumpListsDataCache;
+   private readonly LruCache<int, string> _jumpListIdCache;
+   private bool _isEnabled = false;
+
+   /// <summary>
+   /// Enables or disables the Jump List recent file retriever.
+   /// </summary>
+   public bool IsEnabled
+   {
+      get => _isEnabled;
+      private set => _isEnabled = value;
+   }
+
+   /// <summary>
+   /// Enables or disables the Jump List recent file retriever with the specified value.
+   /// </summary>
+   /// <param name="enabled">Whether to enable or disable the retriever.</param>
+   public void SetIsEnabled(bool enabled) => IsEnabled = enabled;
+   
+   /// <summary>
+   /// Retrieves a recent file from all cached Jump Lists whose path contains the specified first process arg.
+   /// </summary>
+   /// <param name="firstArg">First process argument to search for.</param>
+   /// <returns>The Jump List name and recent file path that match or null, and the timestamp of the last use of the recent file or null.</returns>
+   private (string JumpListName, string RecentFilePath, DateTime? LastUsedUtc) GetAppRecentFile(string firstArg)
+   {
+       RefreshCache();
+
+       var entrySearchResult = FindAppRecentFile(firstArg, [.. _jumpListsDataCache.Values]);
+       return entrySearchResult;
+   }
+
+   /// <summary>
+   /// Retrieves a recent file from the specified Jump List whose path contains the specified first process arg,
+   /// falling back to all cached Jump Lists when nothing matches.
+   /// </summary>
+   /// <param name="jumpListData">Jump List data to search for.</param>
+   /// <param name="firstArg">First process argument to search for.</param>
+   /// <returns>The Jump List name and recent file path that match or null, and the timestamp of the last use of the recent file or null.</returns>
+   private (string JumpListName, string RecentFilePath, DateTime? LastUsedUtc) GetAppRecentFile(RecentFileRecord jumpListData, string firstArg)
+   {
+       // Only the given list's file is re-read here, so a hit avoids scanning the whole
+       // AutomaticDestinations folder.
+       RefreshCache(jumpListData);
+
+       var entrySearchResult = FindAppRecentFile(firstArg, jumpListData);
+       // On a miss, every list is refreshed and searched, because the document may now be recorded
+       // in a different Jump List.
+       if (entrySearchResult.RecentFilePath is null)
+           return GetAppRecentFile(firstArg);
+
+       return entrySearchResult;
+   }
+
+   /// <summary>
+   /// Returns the cached Jump List whose name is stored under the specified key.
+   /// </summary>
+   /// <param name="key">Key of the Jump List name in the id cache.</param>
+   /// <returns>The cached Jump List data or null.</returns>
+   private RecentFileRecord? GetCachedJumpList(int key)
+   {
+       // This is a two-step lookup. The result is null when the key has dropped out of the id
+       // cache, or when the name is still there but its list has since expired from the data
+       // cache.
+       var jumpListName = _jumpListIdCache.GetValueOrDefault(key);
+       if (jumpListName is null)
+           return null;
+
+       return _jumpListsDataCache.GetValueOrDefault(jumpListName);
+   }
+
+   /// <summary>
+   /// Searches the specified Jump Lists for the most recently used file whose path contains the specified first process arg
+   /// and whose file name matches it.
+   /// </summary>
+   /// <param name="firstArg">First process argument to search for.</param>
+   /// <param name="jumpListsData">Collection of <see cref="RecentFileRecord"/> to search for.</param>
+   /// <returns>The Jump List name and recent file path that match or null, and the timestamp of the last use of the recent file or null.</returns>
+   private (string JumpListName, string RecentFilePath, DateTime? LastUsedUtc) FindAppRecentFile(string firstArg, params RecentFileRecord[] jumpListsData)
+   {
+       // Entries are filtered by a cheap substring test first, then sorted newest first, so the
+       // first entry whose file name passes IsMatchingPath is the most recently used match across
+       // every list searched.
+       var matchingEntry = jumpListsData
+           .SelectMany(l =>
+               l.Entries
+                   .Select(e => new { JumpListEntry = e, l.Name })
+           )
+           .Where(x => x.JumpListEntry.Path.Contains(firstArg, StringComparison.OrdinalIgnoreCase))
+           .Select(x =>
+           {
+               // A path that Path.GetFileName rejects drops only that entry instead of failing the
+               // whole search.
+               try
+               {
+                   var path = x.JumpListEntry.Path!;
+                   return new
+                   {
+                       RecentFileFullName = path,
+                       RecentFileName = Path.GetFileName(path),
+                       LastUsedUtc = x.JumpListEntry.LastUsedUtc,
+                       JumpListName = x.Name
+                   };
+               }
+               catch (Exception)
+               {
+                   return null;
+               }
+           })
+           .Where(x => x != null)
+           .OrderByDescending(x => x!.LastUsedUtc)
+           .ToArray()
+           .FirstOrDefault(x => IsMatchingPath(x!.RecentFileName, firstArg));
+
+       // All three values are null when nothing matches, which is what the list-specific overload
+       // checks to decide on its fallback.
+       var jumpListName = matchingEntry?.JumpListName;
+       var recentFilePath = matchingEntry?.RecentFileFullName;
+       return (jumpListName, recentFilePath, matchingEntry?.LastUsedUtc);
+   }
+
+   /// <summary>
+   /// Refreshes the Jump List cache by updating the <see cref="_jumpListsDataCache"/> collection and when Jump List data is specified,
+   /// it will update only that Jump List.
+   /// </summary>
+   /// <param name="jumpListData">Optional. Jump List whose file should be updated.</param>
+   private void RefreshCache(RecentFileRecord? jumpListData = null)
+   {
+       var jumpListFilesToRefresh = GetJumpListFilesToRefresh(jumpListData?.FilePath);
+       foreach (var jumpListFileToRefresh in jumpListFilesToRefresh)
+       {
+           // The cache is keyed by the file name without its extension, as produced by
+           // FileCandidate.Create.
+           var jumpListDataIsInCache = _jumpListsDataCache.GetValueOrDefault(jumpListFileToRefresh.FileName);
+           if (jumpListDataIsInCache is not null)
+           {
+               // A list is re-read only when its file is strictly newer than the cached copy, so
+               // unchanged files cost only a timestamp check.
+               if (jumpListFileToRefresh.LastWriteTime <= jumpListDataIsInCache.LastModified)
+                   continue;
+           }             
+
+           // A file that fails to read is still cached, with no entries and its write time, so it
+           // is not read again until the file changes.
+           _jumpListsDataCache[jumpListFileToRefresh.FileName] = new RecentFileRecord(jumpListFileToRefresh.FileName, jumpListFileToRefresh.FilePath, ReadJumpListEntries(jumpListFileToRefresh.FilePath), jumpListFileToRefresh.LastWriteTime);
+       }
+
+       // Expiry runs after the refresh so that lists which were just re-read are judged by their
+       // new write time.
+       var cachedJumpListsToDelete = _jumpListsDataCache
+           .Values
+           .Where(ShouldExpireJumpList)
+           .Select(l => l.Name)
+           .ToArray();
+
+       // Names are collected into an array first because the dictionary cannot be modified while
+       // it is being enumerated.
+       foreach (var oldJumpListName in cachedJumpListsToDelete)
+           _jumpListsDataCache.Remove(oldJumpListName);
+   }
+
+   /// <summary>
+   /// Returns the list of Jump List files to refresh based on the provided <paramref name="jumpListFilePath"/>.
+   /// </summary>
+   /// <param name="jumpListFilePath">Optional. Path to the Jump List file to refresh.</param>
+   /// <returns>Custom model containing each Jump List file name and path, and its last modified time.</returns>
+   private FileCandidate[] GetJumpListFilesToRefresh(string? jumpListFilePath)
+   {
+       if (jumpListFilePath is null)
+       {
+           return new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Microsoft\Windows\Recent\AutomaticDestinations"))
+               .GetFiles(@"*.automaticDestinations-ms")
+               .Select(f => FileCandidate.Create(f.FullName, f.LastWriteTime))
+               .Where(ShouldRefreshJumpList)
+               .ToArray();
+       }
+
+       // For a file that no longer exists, FileInfo reports a very early write time. Such a file
+       // is never newer than its cached copy, and the expiry step then removes that copy.
+       var fileInfo = new FileInfo(jumpListFilePath);
+       var candidate = FileCandidate.Create(jumpListFilePath, fileInfo.LastWriteTime);
+       return new[] { candidate };
+   }
+
+   /// <summary>
+   /// Checks if a Jump List passed to it should be refreshed.
+   /// </summary>
+   /// <param name="jumpList">Jump List data to check.</param>
+   /// <returns>Whether the Jump List should be refreshed.</returns>
+   private bool ShouldRefreshJumpList(FileCandidate jumpList)
+   {
+       // With the seven-day maximum age, a file written eight days before today is skipped. A file
+       // written yesterday is read unless its name is in the ignore list.
+       return jumpList.LastWriteTime > Clock.System.DateTimeToday().Subtract(_jumpListMaxAge)
+           && !_filesToIgnore.Contains(jumpList.FileName);
+   }
+
+   /// <summary>
+   /// Checks if a cached Jump List should be expired.
+   /// </summary>
+   /// <param name="jumpList">Cached Jump List data to check.</param>
+   /// <returns>Whether the cached Jump List should be expired.</returns>
+   private bool ShouldExpireJumpList(RecentFileRecord jumpList)
+   {
+       // This uses the same cutoff as ShouldRefreshJumpList, so a cached list is dropped once its
+       // file would no longer be picked up by a full scan.
+       return jumpList.LastModified < Clock.System.DateTimeToday().Subtract(_jumpListMaxAge);
+   }
+
+    /// <summary>
+    /// Checks whether the second argument starts with the first argument and is either equal to it
+    /// or continues with a single separator.
+    /// </summary>
+    /// <param name="secondArg">Value that is checked.</param>
+    /// <param name="firstArg">Process argument to check for at the start of the second argument.</param>
+    /// <returns>Whether the second argument matches the first argument.</returns>
+    internal static bool IsMatchingPath(string? secondArg, string firstArg)
+    {
+        // With secondArg set to the file name, firstArg "report" matches "report" and "report\x",
+        // but not "reports" or "report\a\b".
+        if (string.IsNullOrEmpty(secondArg)) return false;
+        if (!secondArg.StartsWith(firstArg, StringComparison.OrdinalIgnoreCase)) return false;
+
+        var remainingSecondArg = secondArg.Substring(firstArg.Length);
+        // The remainder must be either empty or start with its only backslash, so at most one
+        // extra path segment may follow firstArg.
+        if (remainingSecondArg.StartsWith(@"\") && remainingSecondArg.LastIndexOf('\\') == remainingSecondArg.IndexOf('\\') ||
+            remainingSecondArg == string.Empty)
+            return true;
+
+        return false;
+    }
+
+    /// <summary>
+    /// Reads the Jump List entries from the Jump List file at the specified path.
+    /// </summary>
+    /// <param name="jumpListFilePath">Path to the Jump List file.</param>
+    /// <returns>JumpList entries in the file.</returns>
+    private static JumpListEntry[] ReadJumpListEntries(string jumpListFilePath)
+    {
+        try
+        {
+            return JumpListReader.Read(jumpListFilePath);
+        }
+        catch (Exception e)
+        {
+            ApplicationLog.WriteInfo("Failed to read Jump List file {0} due to: {1}", jumpListFilePath, e.Message);
+            return [];
+        }
+    }
+
+    /// <summary>
+    /// Creates the retriever with its default ages, ignored Jump List files and empty caches.
+    /// </summary>
+    public JumpListRecentFileRetriever()
+    {
+        // Seven days is the age window used both to pick up Jump List files and to expire cached
+        // ones.
+        _jumpListMaxAge = TimeSpan.FromDays(7);
+        _jumpListStaleAge = TimeSpan.FromHours(7);
+        _filesToIgnore =
+        [
+            "0be397a837201c98.automaticDestinations-ms"
+            ,"0be38ff686dd15ba.automaticDestinations-ms"
+        ];
+        _jumpListsDataCache = new();
+        // This holds up to 20 ids, each mapped to a Jump List name for an hour.
+        _jumpListIdCache = new(20, TimeSpan.FromHours(1));
+    }
+
+    private record RecentFileRecord(string Name, string FilePath, JumpListEntry[] Entries, DateTime LastModified);
+
+    internal class FileCandidate
+    {
+        public string FilePath { get; }
+        public string FileName { get; }
+        public DateTime LastWriteTime { get; }
+
+        public FileCandidate(string filePath, string fileName, DateTime lastWriteTime)
+        {
+            FilePath = filePath;
+            FileName = fileName;
+            LastWriteTime = lastWriteTime;
+        }
+
+        public static FileCandidate Create(string jumpListFilePath, DateTime lastWriteTime)
+        {
+            // The extension is dropped, so FileName holds only the base name that
+            // RecentFileRecord.Name and the cache keys use.
+            var name = Path.GetFileNameWithoutExtension(jumpListFilePath);
+            return new FileCandidate(jumpListFilePath, name, lastWriteTime);
+        }
+    }
+}

@@ -24,6 +24,22 @@ public class MsProjectRetriever : DocumentRetreiverBase
         return string.Equals(application.ProcessName, "WinProj", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// Keeps each answer for its window; while Project answers "retry later", the window's last
+    /// answer is given instead.
+    /// </summary>
+    protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+    {
+        try
+        {
+            return m_Cache[application.WindowTitle ?? ""] = GetDocumentInfo();
+        }
+        catch (COMException ex) when ((uint)ex.ErrorCode == RpcServerCallRetryLater)
+        {
+            return m_Cache.GetValueOrDefault(application.WindowTitle ?? "");
+        }
+    }
+
     private DocumentInfo GetDocumentInfo()
     {
         DocumentInfo result;

@@ -19,6 +19,22 @@ public class VisioRetriever : DocumentRetreiverBase
 		return string.Equals(application.ProcessName, "VISIO", StringComparison.OrdinalIgnoreCase);
 	}
 
+	/// <summary>
+	/// Keeps each answer for its window; while Visio answers "retry later", the window's last
+	/// answer is given instead.
+	/// </summary>
+	protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
+	{
+		try
+		{
+			return _cache[application.WindowTitle ?? ""] = GetComDocumentInfo();
+		}
+		catch (System.Runtime.InteropServices.COMException ex) when ((uint)ex.ErrorCode == ServerCallRetryLater)
+		{
+			return _cache.GetValueOrDefault(application.WindowTitle ?? "");
+		}
+	}
+
 	private DocumentInfo? GetComDocumentInfo()
 	{
 		object? vsApp = null;

@@ -3,13 +3,16 @@ using ManicTime;
 using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
 using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Windows.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Extensions;
 using Finkit.ManicTime.Plugins.Sources;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 using Microsoft.Extensions.DependencyInjection;
 
@@ -26,6 +29,20 @@ public class OutlookCalendarPlugin
     /// </summary>
     public const string SourceTypeName = "ManicTime/OutlookCalendar";
     public const string TimelineTypeName = "ManicTime/OutlookCalendar";
+
+    public OutlookCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry, PluginContext pluginContext, OutlookCalendarDayViewLoader loader, Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel, OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
+    {
+        var timelineType = new TimelineType(pluginContext.Spec, TimelineTypeName, () => translator.GetTranslation(PluginNameKey)).WithAllowMultipleInstances();
+        timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () =>
+            new OutlookCalendarTimeline(timelineType, TimelineTypeName, TimelineTypeName, timeline => timeline.TimelineType.GetDefaultDisplayName()));
+        timelineTypeRegistry.RegisterTimeline(timelineType);
+        timelineTypeRegistry.RegisterTimelineEntityFactory(TimelineTypeName, () => new SingleGroupActivity());
+        sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, outlookCalendarActivityFetcher);
+        sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(PluginNameKey), 7).WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
+        sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddOutlookCalendarSourceTimelineViewModel);
+    }
 }
 
 public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
@@ -35,6 +52,7 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
         // Singletons, so one loader and one fetcher are shared by every timeline of this type.
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
     }
 }
 
@@ -47,6 +65,8 @@ public class OutlookCalendar
 
 public class OutlookCalendarTimeline : Timeline
 {
+    public const string SourceName = OutlookCalendarPlugin.SourceTypeName;
+
     public List<OutlookCalendar> OutlookCalendars
     {
         get

@@ -26,6 +26,22 @@ namespace Plugins.FileExplorer
 
         private readonly Dictionary<string, DocumentInfo> directoryPathToDocuments = new Dictionary<string, DocumentInfo>();
 
+        /// <summary>
+        /// Keeps each answer for its window; while the shell answers "retry later", the window's
+        /// last answer is given instead.
+        /// </summary>
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+        {
+            try
+            {
+                return directoryPathToDocuments[application.WindowTitle ?? ""] = GetCurrentFolderPath(application);
+            }
+            catch (COMException ex) when ((uint)ex.ErrorCode == RPC_E_SERVERCALL_RETRYLATER)
+            {
+                return directoryPathToDocuments.GetValueOrDefault(application.WindowTitle ?? "");
+            }
+        }
+
         internal DocumentInfo GetCurrentFolderPath(ApplicationInfo application)
         {
             object shellWindows = null;

@@ -8,7 +8,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using System.ComponentModel;
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Common.Theme.UI;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.TimeProviders;
 using Microsoft.Extensions.DependencyInjection;

@@ -108,6 +108,13 @@ namespace Finkit.ManicTime.Common.Win32.COM
             return true;
         }
 
+        /// <summary>A COM object read as text gives its default member.</summary>
+        public override bool TryConvert(ConvertBinder binder, out object result)
+        {
+            result = _target.GetType().InvokeMember("[DISPID=0]", BindingFlags.GetProperty, null, _target, null);
+            return result == null || binder.Type.IsInstanceOfType(result);
+        }
+
         public dynamic GetDynamicObject() => this;
     }
 

@@ -279,9 +279,10 @@ namespace Plugins.CustomTitle
         {
             lock (_threadLock)
             {
-                // Only clears the rules; the file is read again on the next GetDocument, inside
-                // the same lock.
+                // Clears the rules; the file is read again on the next GetDocument, inside the
+                // same lock. The cached document was resolved with the old rules, so it goes too.
                 _rules = null;
+                _recentFileCache.Clear();
             }
         }
 

@@ -38,7 +38,7 @@ namespace Plugins.CustomTitle
         private interface IStorage
         {
             IStream OpenStorage([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, uint grfMode, uint reserved1, uint reserved2);
-            IStream OpenStorage([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, IntPtr reserved1, uint grfMode, uint reserved2);
+            IStream OpenStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, IntPtr reserved1, uint grfMode, uint reserved2);
         }
 
         [DllImport("ole32.dll", PreserveSig = false)]

@@ -34,6 +34,57 @@ public class JumpListRecentFileRetriever
    /// </summary>
    /// <param name="enabled">Whether to enable or disable the retriever.</param>
    public void SetIsEnabled(bool enabled) => IsEnabled = enabled;
+
+   /// <summary>
+   /// Finds the recent file behind a document group name taken from a window title, e.g. the full
+   /// path "C:\Docs\report.docx" for "report.docx", in the Jump Lists of recently used files.
+   /// </summary>
+   /// <param name="documentGroupName">Document group name that a title rule produced.</param>
+   /// <param name="processId">Id of the process whose window showed the title.</param>
+   /// <returns>
+   /// Item1 (RecentFilePath) is the recent file path, or null when none matches. Item2 (MayCache) tells whether the answer
+   /// may be cached: a fresh match may, and so may a miss (the caller counts misses and caches
+   /// its fallback once they pass its limit). A match last used longer ago than the stale age may
+   /// be an older file of the same name whose Jump List has not been updated yet, so it is
+   /// returned but not cached, and the next call looks again.
+   /// </returns>
+   public (string RecentFilePath, bool MayCache) GetRecentFilePathDocument(string documentGroupName, int processId)
+   {
+       if (!IsEnabled || string.IsNullOrWhiteSpace(documentGroupName))
+           return (null, false);
+
+       try
+       {
+           lock (_jumpListsDataCache)
+           {
+               // The Jump List that answered for this process last time is searched first; only a
+               // miss there, or an unknown process, reads every Jump List.
+               var cachedJumpList = GetCachedJumpList(processId);
+               var result = cachedJumpList is null
+                   ? GetAppRecentFile(documentGroupName)
+                   : GetAppRecentFile(cachedJumpList, documentGroupName);
+
+               if (result.RecentFilePath is null)
+                   return (null, true);
+
+               var isFresh = result.LastUsedUtc is { } lastUsedUtc
+                             && lastUsedUtc >= DateTime.UtcNow.Subtract(_jumpListStaleAge);
+               if (!isFresh)
+                   return (result.RecentFilePath, false);
+
+               if (result.JumpListName is not null)
+                   _jumpListIdCache.Set(processId, result.JumpListName);
+               return (result.RecentFilePath, true);
+           }
+       }
+       catch (Exception e)
+       {
+           // No readable Jump List folder (as on a machine without one) counts as a miss, so the
+           // caller's retry limit still bounds how often it is tried.
+           ApplicationLog.WriteInfo("Failed to read Jump Lists for {0} due to: {1}", documentGroupName, e.Message);
+           return (null, true);
+       }
+   }
    
    /// <summary>
    /// Retrieves a recent file from all cached Jump Lists whose path contains the specified first process arg.

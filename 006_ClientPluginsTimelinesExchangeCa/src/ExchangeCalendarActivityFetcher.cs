@@ -11,7 +11,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
   using Finkit.ManicTime.Shared.AppSettings;
   using Finkit.ManicTime.Shared.ManicTimeGrammar;
   using Finkit.ManicTime.Shared.Time;
-  using Office365Calendar;
+  using ManicTime.Office365Calendar;
   /// <summary>
   /// Supplies calendar appointments as activities for a timeline, one activity per appointment with
   /// its subject and time range.

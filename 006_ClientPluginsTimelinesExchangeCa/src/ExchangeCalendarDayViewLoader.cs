@@ -14,7 +14,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
   using Finkit.ManicTime.Shared.AppSettings;
   using Finkit.ManicTime.Shared.Helpers;
   using Finkit.ManicTime.Shared.Time;
-  using Office365Calendar;
+  using ManicTime.Office365Calendar;
 
   /// <summary>
   /// Loads calendar appointments for the day view on a worker thread and reports back through a
@@ -45,7 +45,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         try
         {
           int startDate = DateHelper.EncodeDate(fromLocalTime);
-          int endDate = DateHelper.EncodeDate(toLocalTime);
+          // The range ends at the next day's start, which is not a day of its own.
+          int endDate = DateHelper.EncodeDate(toLocalTime.AddTicks(-1));
           Dictionary<Timeline, DayViewLoadResult> result = new Dictionary<Timeline, DayViewLoadResult>();
 
           // The service is called once per timeline with the same range and credentials, so N

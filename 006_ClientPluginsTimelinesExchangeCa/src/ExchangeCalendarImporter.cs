@@ -1,5 +1,5 @@
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
-using Exchange365WS;
+using ClientPlugins.Timelines.ExchangeCalendar.Exchange365WS;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.DayStartShifting;

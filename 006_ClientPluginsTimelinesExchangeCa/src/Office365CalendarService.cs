@@ -3,12 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Client.Main.Logic;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Main.Logic;
+using Finkit.ManicTime.Client.Timelines.Messaging;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.TimeProviders;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.TimeProviders;
+using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
@@ -62,6 +63,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 await foreach (var calendarItem in _dataAccessApi.GetCalendarItemsForCalendar(_globCredentials.AccessToken, calendarId, fromDate, toDate).ConfigureAwait(false))
                     yield return calendarItem;
             }
+        }
+
+        /// <summary>
+        /// The default calendar's appointments of days startDate to endDate, in local time.
+        /// </summary>
+        public IEnumerable<(string Subject, (DateTime Start, DateTime End) DateTimeRange)> GetOffice365Appointments(Office365Credentials credentials, int startDate, int endDate)
+        {
+            DateTime fromDate = DateHelper.DecodeDate(startDate), toDate = DateHelper.DecodeDate(endDate + 1);
+            var calendarZone = TimeZoneInfo.FindSystemTimeZoneById(GetTimezoneSetting().Result.TimeZone);
+            return from calendar in GetSelectedCalendarsWithItems(fromDate, toDate).ToArrayAsync().Result
+                from item in calendar.Items
+                let times = CalendarItemService.GetTimes(item, calendarZone, fromDate, toDate)
+                where times != null
+                select (item.Subject, (times.StartTime, times.EndTime));
         }
 
         public async Task<Office365CalendarData[]> GetCalendars(ExchangeCalendarTimeline timeline = null)

@@ -49,7 +49,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 								var startTime = calendarEvent.StartTime;
 								var endTime = calendarEvent.EndTime;
 
-								if (startTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate((TimeSpan)dayStartShift) || endTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate((TimeSpan)dayStartShift))
+								if (startTime.DateTime.FromUnshiftedDateTime() > to.AsStartDate((TimeSpan)dayStartShift) || endTime.DateTime.FromUnshiftedDateTime() < from.AsStartDate((TimeSpan)dayStartShift))
 									return false;
 
 								return true;

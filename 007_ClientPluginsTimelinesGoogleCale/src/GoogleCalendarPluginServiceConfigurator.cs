@@ -22,6 +22,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 			services.AddSingleton<GoogleCalendarActivityFetcher>();
 			services.AddSingleton<GoogleCalendarDayViewLoader>();
 			services.AddSingleton<GoogleCalendarImporter>();
+			services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
 		}
 	}
 }

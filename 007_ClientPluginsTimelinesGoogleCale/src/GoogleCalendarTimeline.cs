@@ -22,6 +22,12 @@ public class GoogleCalendarTimeline : Timeline
         set => this.Properties["CalendarsToShow"] = (object) value;
     }
 
+    public string TimelineKey
+    {
+        get => this.GetPropertyValueOrDefault<string>("TimelineKey");
+        set => this.Properties["TimelineKey"] = (object) value;
+    }
+
     public GoogleCalendarTimeline(
         TimelineType timelineType,
         string typeName,

@@ -8,9 +8,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
 
 public class ExchangeCalendarService
 {
+    /// <summary>The Exchange Web Services endpoint FindItem is sent to.</summary>
+    public static Uri ServiceAddress { get; set; } = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+
     public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
     {
-        Uri address = new Uri("https://outlook.office365.com/EWS/Exchange.asmx");
+        Uri address = ServiceAddress;
         BasicHttpBinding binding = new BasicHttpBinding();
         // Basic credentials are sent only over HTTPS transport security.
         binding.Security.Mode = BasicHttpSecurityMode.Transport;

@@ -7,13 +7,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using ClientPlugins.Timelines.GoogleCalendar.Properties;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3.Data;
 
@@ -148,7 +148,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			Name = Translation.Current[Resources.Name];
 			Title = Translation.Current[Resources.Name];
 
-			HelpTopic = global::Oblatix.ManicTime.Common.WebTopics.HelpAddGoogleTimeline;
+			HelpTopic = global::Finkit.ManicTime.Common.WebTopics.HelpAddGoogleTimeline;
 			AuthorizeCommand = new DelegateCommand(Authorize);
 			ConnectionErrorHelpTopic = WebTopics.AuthenticationIssues;
 		}

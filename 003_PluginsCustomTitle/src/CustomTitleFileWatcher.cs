@@ -115,14 +115,19 @@ public class CustomTitleFileWatcher
 
 	private void WatcherFileSystemEventHandler(object sender, FileSystemEventArgs e)
 	{
+		bool isWatchedFile;
 		lock (_lock)
 		{
 			// A null watcher means Stop has run, so events still queued from a disposed watcher
 			// are ignored.
-			if (_fileWatcher != null && string.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
-			{
-				OnChanged();
-			}
+			isWatchedFile = _fileWatcher != null && string.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0;
+		}
+
+		// Raised outside the lock: the handler takes its owner's lock, which the owner holds
+		// while it stops this watcher.
+		if (isWatchedFile)
+		{
+			OnChanged();
 		}
 	}
 

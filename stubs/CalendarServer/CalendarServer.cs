@@ -8,6 +8,8 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -56,6 +58,14 @@ public sealed class CalendarServer : IAsyncDisposable
     }
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
+
+    /// <summary>The routes of <paramref name="prefix"/>, answering 401 to a request without a Bearer token listed in the data's "tokens".</summary>
+    internal static RouteGroupBuilder MapBearerGroup(WebApplication app, string prefix, JsonObject data)
+    {
+        var tokens = (data["tokens"] as JsonArray ?? []).Select(t => "Bearer " + (string)t!).ToArray();
+        return app.MapGroup(prefix).AddEndpointFilter((context, next) =>
+            tokens.Contains((string?)context.HttpContext.Request.Headers.Authorization) ? next(context) : ValueTask.FromResult<object?>(Results.Unauthorized()));
+    }
 
     /// <summary>
     /// calendar-server --data FILE [--port N] [--cert FILE.pfx [--cert-password P] [--https-port N]]

@@ -15,9 +15,7 @@ internal static class GoogleRoutes
     public static void Map(WebApplication app, JsonObject data)
     {
         var calendars = (data["calendars"] as JsonArray ?? []).Select(c => c!.AsObject()).ToArray();
-        var tokens = (data["tokens"] as JsonArray ?? []).Select(t => "Bearer " + (string)t!).ToArray();
-        var google = app.MapGroup("").AddEndpointFilter((context, next) =>
-            tokens.Contains((string)context.HttpContext.Request.Headers.Authorization) ? next(context) : ValueTask.FromResult<object>(Results.Unauthorized()));
+        var google = CalendarServer.MapBearerGroup(app, "", data);
 
         google.MapGet("/users/me/calendarList", () => new JsonObject
         {

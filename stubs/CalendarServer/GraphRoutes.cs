@@ -19,10 +19,8 @@ internal static class GraphRoutes
 
     public static void Map(WebApplication app, JsonObject data)
     {
-        var tokens = (data["tokens"] as JsonArray ?? []).Select(t => "Bearer " + (string)t!).ToArray();
         var calendars = (data["calendars"] as JsonArray ?? []).Select(c => c!.AsObject()).ToArray();
-        var graph = app.MapGroup("/me").AddEndpointFilter((context, next) =>
-            tokens.Contains((string?)context.HttpContext.Request.Headers.Authorization) ? next(context) : ValueTask.FromResult<object?>(Results.Unauthorized()));
+        var graph = CalendarServer.MapBearerGroup(app, "/me", data);
 
         graph.MapGet("/calendars", () => Results.Json(new JsonObject
         {

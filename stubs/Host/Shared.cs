@@ -184,8 +184,7 @@ namespace Finkit.ManicTime.Common
     public static class DateTimeHelper
     {
         /// <summary>A calendar's time as local clock time.</summary>
-        public static DateTime FromUnshiftedDateTime(this DateTime time) =>
-            time.Kind == DateTimeKind.Utc ? time.ToLocalTime() : DateTime.SpecifyKind(time, DateTimeKind.Local);
+        public static DateTime FromUnshiftedDateTime(this DateTime time) => Shared.TimeProviders.ClockTimeExtensions.ToClockLocalTime(time);
     }
 }
 

@@ -1,4 +1,4 @@
 using System.Runtime.CompilerServices;
 
-// The tests check internal helpers (IsMatchingPath, GetTrimmedPart) directly.
+// The tests check the internal IsMatchingPath directly.
 [assembly: InternalsVisibleTo("Plugins.Tests")]

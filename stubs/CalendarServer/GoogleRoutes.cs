@@ -27,9 +27,7 @@ internal static class GoogleRoutes
 
         google.MapGet("/calendars/{calendarId}/events", (string calendarId, DateTimeOffset timeMin, DateTimeOffset timeMax) =>
         {
-            var calendar = calendars.FirstOrDefault(c => (string)c["id"]! == calendarId);
-            if (calendar == null)
-                return Results.NotFound();
+            var calendar = calendars.First(c => (string)c["id"]! == calendarId);
             // An event is listed when it ends after timeMin and starts before timeMax.
             var events = (calendar["events"] as JsonArray ?? []).Where(e => Time(e!["end"]!) > timeMin && Time(e!["start"]!) < timeMax);
             return Results.Json(new JsonObject { ["items"] = new JsonArray(events.Select(e => e!.DeepClone()).ToArray()) });

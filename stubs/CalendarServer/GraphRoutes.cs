@@ -32,9 +32,7 @@ internal static class GraphRoutes
         // The events overlapping startDateTime..endDateTime, PageSize at a time with an @odata.nextLink to the rest.
         graph.MapGet("/calendars/{id}/calendarView", (HttpRequest request, string id, DateTimeOffset startDateTime, DateTimeOffset endDateTime, [FromQuery(Name = "$skip")] int? skip) =>
         {
-            var calendar = calendars.FirstOrDefault(c => (string?)c["id"] == id);
-            if (calendar == null)
-                return Results.NotFound();
+            var calendar = calendars.First(c => (string?)c["id"] == id);
             var events = (calendar["events"] as JsonArray ?? []).Where(e => Utc(e!["end"]!) > startDateTime && Utc(e!["start"]!) < endDateTime).ToArray();
             var page = new JsonObject { ["value"] = new JsonArray(events.Skip(skip ?? 0).Take(PageSize).Select(e => e!.DeepClone()).ToArray()) };
             if (events.Length > (skip ?? 0) + PageSize)

@@ -140,8 +140,6 @@ namespace Finkit.ManicTime.Client.Windows.Plugins
 
         public IServiceProvider Services => _provider;
 
-        public IReadOnlyList<object> Plugins => _plugins;
-
         public void Dispose()
         {
             foreach (var plugin in _plugins.OfType<IDisposable>())

@@ -15,12 +15,10 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public TimelineType(string spec, string typeName, Func<string> getDefaultDisplayName)
         {
-            Spec = spec;
             TypeName = typeName;
             _getDefaultDisplayName = getDefaultDisplayName;
         }
 
-        public string Spec { get; }
         public string TypeName { get; }
         public bool AllowMultipleInstances { get; private set; }
 
@@ -43,13 +41,11 @@ namespace Finkit.ManicTime.Plugins.Timelines
         {
             TimelineType = timelineType;
             TypeName = typeName;
-            GenericTypeName = genericTypeName;
             _getDefaultDisplayName = getDefaultDisplayName;
         }
 
         public TimelineType TimelineType { get; }
         public string TypeName { get; }
-        public string GenericTypeName { get; }
         public IDictionary<string, object> Properties { get; } = new ConcurrentDictionary<string, object>();
 
         public string DisplayName
@@ -112,7 +108,6 @@ namespace Finkit.ManicTime.Plugins.Folders
 {
     public class Folder
     {
-        public string DisplayName { get; set; }
     }
 }
 
@@ -129,9 +124,7 @@ namespace Finkit.ManicTime.Shared.ManicTimeGrammar
 {
     public enum DefaultNodeBehavior
     {
-        Contains,
-        StartsWith,
-        Equals
+        Contains
     }
 }
 
@@ -144,13 +137,9 @@ namespace Finkit.ManicTime.Client.Views.DayView
         public DayViewLoadResult(IEnumerable<Activity> activities, IEnumerable<Folder> folders, object timestamp)
         {
             Activities = activities.ToArray();
-            Folders = folders.ToArray();
-            Timestamp = timestamp;
         }
 
         public Activity[] Activities { get; }
-        public Folder[] Folders { get; }
-        public object Timestamp { get; }
     }
 
     public interface IDayViewLoader
@@ -193,22 +182,14 @@ namespace Finkit.ManicTime.Client.Plugins
     /// <summary>A kind of source the user can add a timeline from.</summary>
     public class SourceType
     {
-        private readonly Func<string> _getDisplayName;
-        private Func<string> _getDescription = () => null;
-
         public SourceType(string name, Func<string> getDisplayName, int order)
         {
             Name = name;
-            _getDisplayName = getDisplayName;
-            Order = order;
         }
 
         public string Name { get; }
-        public int Order { get; }
         public string HelpTopic { get; private set; }
         public string Icon32Path { get; private set; }
-        public string DisplayName => _getDisplayName();
-        public string Description => _getDescription();
 
         public SourceType WithHelpTopic(string helpTopic)
         {
@@ -222,11 +203,7 @@ namespace Finkit.ManicTime.Client.Plugins
             return this;
         }
 
-        public SourceType WithGetDescription(Func<string> getDescription)
-        {
-            _getDescription = getDescription;
-            return this;
-        }
+        public SourceType WithGetDescription(Func<string> getDescription) => this;
     }
 }
 

@@ -102,18 +102,16 @@ namespace Finkit.ManicTime.Common.Win32.COM
 
         public override bool TryGetMember(GetMemberBinder binder, out object result)
         {
-            var value = _target.GetType().InvokeMember(binder.Name, BindingFlags.GetProperty, null, _target, null);
-            // Strings and numbers come back as they are; objects stay wrapped for the next read.
-            result = value == null || value is string || value.GetType().IsPrimitive ? value : new ReflectionDynamicWrapper(value);
+            // A member of a wrapped null is null.
+            var value = _target?.GetType().InvokeMember(binder.Name, BindingFlags.GetProperty, null, _target, null);
+            // Strings and numbers come back as they are; objects, and null, stay wrapped for the next read.
+            result = _target == null || value is string || value?.GetType().IsPrimitive == true ? value : new ReflectionDynamicWrapper(value);
             return true;
         }
 
-        /// <summary>A COM object read as text gives its default member.</summary>
-        public override bool TryConvert(ConvertBinder binder, out object result)
-        {
-            result = _target.GetType().InvokeMember("[DISPID=0]", BindingFlags.GetProperty, null, _target, null);
-            return result == null || binder.Type.IsInstanceOfType(result);
-        }
+        /// <summary>A COM object read as text gives its default member; a wrapped null gives null.</summary>
+        public static implicit operator string(ReflectionDynamicWrapper wrapper) =>
+            (string)wrapper._target?.GetType().InvokeMember("[DISPID=0]", BindingFlags.GetProperty, null, wrapper._target, null);
 
         public dynamic GetDynamicObject() => this;
     }

@@ -52,7 +52,9 @@ namespace Finkit.ManicTime.Client.Main.Views
 
         public abstract WizardModel<TState> GetNextPage();
 
-        protected virtual void OnCancel() => OnCloseRequested(MessageButtons.Cancel);
+        protected virtual void OnCancel()
+        {
+        }
 
         protected void OnCloseRequested(MessageButtons result) => CloseRequested?.Invoke(result);
 
@@ -79,12 +81,14 @@ namespace Finkit.ManicTime.Client.Views
     public class TimelineEditorWizardState
     {
         public Timeline EditedTimeline { get; set; }
-        public List<Timeline> AddedTimelines { get; } = new();
-        public List<Timeline> UpdatedTimelines { get; } = new();
 
-        public void AddTimeline(Timeline timeline) => AddedTimelines.Add(timeline);
+        public void AddTimeline(Timeline timeline)
+        {
+        }
 
-        public void UpdateTimeline(Timeline timeline) => UpdatedTimelines.Add(timeline);
+        public void UpdateTimeline(Timeline timeline)
+        {
+        }
     }
 
     public static class ViewHelper

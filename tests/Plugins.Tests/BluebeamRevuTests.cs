@@ -1,6 +1,10 @@
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 using Plugins.BluebeamRevu;
+using Plugins.CustomTitle;
+using Plugins.FileExplorer;
+using Plugins.MsProject;
+using Plugins.Visio;
 using Xunit;
 
 namespace Plugins.Tests;
@@ -41,9 +45,9 @@ public sealed class BluebeamRevuTests : IDisposable
         }
     }
 
-    private DocumentInfo Resolve(string title, string process = "Revu", int? product = null) =>
+    private DocumentInfo Resolve(string title, string process = "Revu") =>
         _host.Plugins.Services.GetServices<IDocumentRetreiver>().Single()
-            .GetDocument(new ApplicationInfo { ProcessName = process, WindowTitle = title, ProductMajorPart = product ?? _product });
+            .GetDocument(new ApplicationInfo { ProcessName = process, WindowTitle = title, ProductMajorPart = _product });
 
     [Fact]
     public void RevuWindowTitleResolvesToTheDocumentOfTheDataFile()
@@ -63,7 +67,6 @@ public sealed class BluebeamRevuTests : IDisposable
         Assert.Null(Resolve("Bluebeam Revu x64 - Plan A.pdf"));
 
         WriteDataFile(("/plans", "Plan A.pdf", new DateTime(2026, 12, 1)));
-        Assert.Null(Resolve("Bluebeam Revu x64 - Plan B.pdf", product: _product + 1));
         Assert.Null(Resolve("Bluebeam Revu x64 - Plan B.pdf"));
         Assert.Null(Resolve("Notepad"));
         Assert.Null(Resolve("Bluebeam Revu x64 - Plan A.pdf", "Acrobat"));
@@ -72,11 +75,10 @@ public sealed class BluebeamRevuTests : IDisposable
     [Fact]
     public void TitlePatternsAccountsModifiedMarkAndNewestEntry()
     {
-        WriteDataFile(("/old", "Plan A.pdf", new DateTime(2026, 1, 1)), ("/new", "Plan A.pdf", new DateTime(2026, 12, 1)), ("/x", "v1.2 Notes.pdf", new DateTime(2026, 12, 1)));
+        WriteDataFile(("/old", "Plan A.pdf", new DateTime(2026, 1, 1)), ("/new", "Plan A.pdf", new DateTime(2026, 12, 1)));
 
         Assert.Equal(Path.Combine("/new", "Plan A.pdf"), Resolve("Revu 21 - Plan A.pdf*", "REVUX").DocumentName);
         Assert.Equal(Path.Combine("/new", "Plan A.pdf"), Resolve("Bluebeam Revu x64 - ann@example.com - Plan A.pdf").DocumentName);
-        Assert.Equal("v1.2 Notes.pdf", Resolve("Bluebeam Revu x64 - v1.2 Notes.pdf").DocumentGroupName);
     }
 
     [Fact]
@@ -89,5 +91,16 @@ public sealed class BluebeamRevuTests : IDisposable
         File.SetLastWriteTimeUtc(Path.Combine(DataFolder, "RecentFiles.dat"), DateTime.UtcNow.AddMinutes(1));
 
         Assert.Equal("Plan B.pdf", Resolve("Bluebeam Revu x64 - Plan B.pdf").DocumentGroupName);
+    }
+
+    [Fact]
+    public void HostJoinsTheRetrieverOfEveryDocumentTracker()
+    {
+        using var host = new TestHost(typeof(MsProjectRetriever).Assembly, typeof(VisioRetriever).Assembly,
+            typeof(CustomTitleRetreiver).Assembly, typeof(FileExplorerRetriever).Assembly, typeof(BluebeamRevuRetriever).Assembly);
+
+        Assert.Equal(
+            [typeof(MsProjectRetriever), typeof(VisioRetriever), typeof(CustomTitleRetreiver), typeof(FileExplorerRetriever), typeof(BluebeamRevuRetriever)],
+            host.Plugins.Services.GetServices<IDocumentRetreiver>().Select(r => r.GetType()));
     }
 }

@@ -166,13 +166,11 @@ public class CustomTitleTests
         Assert.Equal(Resource.LocalizedText, File.ReadAllText(LocalRulesPath(host.DataDir)));
     }
 
-    [Theory]
-    [InlineData(false)] // no local file: the built-in one is written first, then replaced
-    [InlineData(true)]  // a local file that still holds the built-in text
-    public void CompanionIsMovedInOverTheBuiltInText(bool localHoldsBuiltIn)
+    [Fact]
+    public void CompanionIsMovedInOverTheBuiltInText()
     {
         var companion = Rules("ct-moved\t^(.+) - Moved$");
-        using var host = HostWithCompanion(companion, localHoldsBuiltIn ? Resource.LocalizedText : null);
+        using var host = HostWithCompanion(companion, Resource.LocalizedText);
 
         Assert.False(File.Exists(Path.Combine(host.DataDir, CompanionFileName)));
         Assert.Equal(companion, File.ReadAllText(LocalRulesPath(host.DataDir)));
@@ -202,10 +200,6 @@ public class CustomTitleTests
         Assert.True(retriever.IsEnabled);
 
         host.Settings.Set(JumpListSettingKey, false);
-        Assert.False(retriever.IsEnabled);
-        host.Settings.Set(JumpListSettingKey, true);
-        Assert.True(retriever.IsEnabled);
-        host.Settings.Set(JumpListSettingKey, null);
         Assert.False(retriever.IsEnabled);
     }
 

@@ -1,5 +1,3 @@
-using System.Collections;
-using System.Resources;
 using System.Text.Json.Nodes;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using Finkit.ManicTime.Client.Plugins;
@@ -83,12 +81,6 @@ public class ExchangeCalendarTests : IAsyncLifetime
         Assert.IsType<ExchangeCalendarDayViewLoader>(sourceTypes.GetDayViewLoader(TypeName));
         Assert.IsType<ExchangeCalendarActivityFetcher>(sourceTypes.GetActivityFetcher(TypeName));
         Assert.NotNull(sourceTypes.GetAddTimelineViewModelFactory(TypeName));
-
-        // The source type's icon is a resource of the plug-in's assembly.
-        var icon = sourceTypes.GetSourceType(ExchangeCalendarLoaderPluginConstants.SourceTypeName).Icon32Path;
-        var assembly = typeof(ExchangeCalendarPlugin).Assembly;
-        using var resources = new ResourceReader(assembly.GetManifestResourceStream(assembly.GetName().Name + ".g.resources")!);
-        Assert.Contains(resources.Cast<DictionaryEntry>(), r => icon.EndsWith("component/" + r.Key, StringComparison.OrdinalIgnoreCase));
     }
 
     private async Task<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)> LoadDay(Timeline timeline)

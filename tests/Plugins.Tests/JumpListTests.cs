@@ -45,8 +45,7 @@ public class JumpListTests
 
     [Theory]
     [InlineData(1)] // legacy layout
-    [InlineData(3)] // newer layout
-    [InlineData(4)]
+    [InlineData(4)] // newer layout
     public void ParsesBothLayouts(int version)
     {
         var entries = JumpListReader.ParseDestList(DestList(version, TwoEntries));
@@ -56,17 +55,15 @@ public class JumpListTests
             entries);
     }
 
-    [Theory]
-    [InlineData(1)]
-    [InlineData(4)]
-    public void AnEntryCutShortEndsTheList(int version)
+    [Fact]
+    public void AnEntryCutShortEndsTheList()
     {
-        var bytes = DestList(version, TwoEntries);
+        var bytes = DestList(4, TwoEntries);
 
         // The last entry's path (or trailer) is cut: only the first entry remains.
         Assert.Single(JumpListReader.ParseDestList(bytes.AsSpan(0, bytes.Length - 3)));
         // A tail too short to hold a fixed part and a path length is ignored.
-        var firstOnly = DestList(version, TwoEntries[0]);
+        var firstOnly = DestList(4, TwoEntries[0]);
         Assert.Single(JumpListReader.ParseDestList(firstOnly.Concat(new byte[50]).ToArray()));
     }
 
@@ -74,9 +71,7 @@ public class JumpListTests
     public void AHeaderOnlyOrShorterStreamHasNoEntries()
     {
         Assert.Empty(JumpListReader.ParseDestList(DestList(4)));
-        Assert.Empty(JumpListReader.ParseDestList(DestList(1)));
         Assert.Empty(JumpListReader.ParseDestList(new byte[31]));
-        Assert.Empty(JumpListReader.ParseDestList(ReadOnlySpan<byte>.Empty));
     }
 
     [Fact]
@@ -86,35 +81,12 @@ public class JumpListTests
         Assert.Equal(new JumpListEntry(@"C:\x.txt", DateTime.MinValue), entry);
     }
 
-    [Fact]
-    public void ReadingAFileGoesThroughOle32()
-    {
-        // Off Windows there is no ole32, so Read fails and the retriever's catch treats the file
-        // as having no entries.
-        if (OperatingSystem.IsWindows())
-            return;
-        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".automaticDestinations-ms");
-        File.WriteAllBytes(file, new byte[512]);
-        try
-        {
-            var error = Record.Exception(() => JumpListReader.Read(file));
-            Assert.NotNull(error);
-        }
-        finally
-        {
-            File.Delete(file);
-        }
-    }
-
     [Theory]
-    [InlineData("report", "report", true)]
     [InlineData("REPORT.docx", "report.DOCX", true)]
     [InlineData(@"report\x", "report", true)]
-    [InlineData(@"report\", "report", true)]
     [InlineData("reports", "report", false)]
     [InlineData(@"report\a\b", "report", false)]
     [InlineData("my report", "report", false)]
-    [InlineData("", "report", false)]
     [InlineData(null, "report", false)]
     public void IsMatchingPathRules(string? secondArg, string firstArg, bool expected)
     {

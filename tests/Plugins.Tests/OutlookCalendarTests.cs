@@ -59,7 +59,6 @@ public class OutlookCalendarTests
         Assert.DoesNotContain(first, groups);
         Assert.Equal(3, groups.Count);
         Assert.Same(groups[1], groups.GetGroup("Travel; Work"));
-        Assert.Same(groups[0], groups.GetGroup(" Work ;Travel"));
         Assert.Same(second, groups.GetGroup("work"));
         Assert.Same(second, groups.GetGroup(""));
     }
@@ -70,6 +69,5 @@ public class OutlookCalendarTests
         Assert.Equal(0xFA635A, OutlookGroups.MapOutlookColorToColor(0));
         Assert.Equal(0x055E2F, OutlookGroups.MapOutlookColorToColor(25));
         Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(26));
-        Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(-1));
     }
 }

@@ -36,7 +36,8 @@ internal static class EwsRoutes
             else
             {
                 var view = (await XDocument.LoadAsync(request.Body, LoadOptions.None, default)).Descendants(M + "CalendarView").Single();
-                var items = (data["items"] as JsonArray ?? []).Where(i => Utc(i!["end"]) > Utc(view.Attribute("StartDate")!.Value) && Utc(i!["start"]) < Utc(view.Attribute("EndDate")!.Value));
+                DateTime from = Utc(view.Attribute("StartDate")!.Value), to = Utc(view.Attribute("EndDate")!.Value);
+                var items = (data["items"] as JsonArray ?? []).Where(i => Utc(i!["end"]) > from && Utc(i!["start"]) < to);
                 message = new XElement(M + "FindItemResponseMessage", new XAttribute("ResponseClass", "Success"), new XElement(M + "ResponseCode", "NoError"),
                     new XElement(M + "RootFolder", new XElement(T + "Items", items.Select(i => new XElement(T + "CalendarItem",
                         new XElement(T + "ItemId", new XAttribute("Id", (string)i!["id"]!)),

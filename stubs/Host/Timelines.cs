@@ -189,7 +189,6 @@ namespace Finkit.ManicTime.Client.Plugins
 
         public string Name { get; }
         public string HelpTopic { get; private set; }
-        public string Icon32Path { get; private set; }
 
         public SourceType WithHelpTopic(string helpTopic)
         {
@@ -197,11 +196,7 @@ namespace Finkit.ManicTime.Client.Plugins
             return this;
         }
 
-        public SourceType WithIcon32Path(string icon32Path)
-        {
-            Icon32Path = icon32Path;
-            return this;
-        }
+        public SourceType WithIcon32Path(string icon32Path) => this;
 
         public SourceType WithGetDescription(Func<string> getDescription) => this;
     }

@@ -1,7 +1,7 @@
 // The host's part: one container with the host stand-in's services, every plug-in joined as the
 // host joins it, then one job from the command line.
 //
-//   example [--data-dir DIR] [--server URL] document <process> "<window title>" [processId] [productMajor]
+//   example [--data-dir DIR] [--server URL] document <process> "<window title>" [processId]
 //   example [--data-dir DIR] [--server URL] day <timeline type> <yyyy-MM-dd> [key=value ...]
 //   example [--data-dir DIR] [--server URL] search <timeline type> <from yyyy-MM-dd> <to yyyy-MM-dd> [key=value ...]
 //
@@ -38,7 +38,7 @@ var dataDir = TakeOption("--data-dir") ?? Path.Combine(Path.GetTempPath(), "plug
 var server = TakeOption("--server");
 if (arguments.Count < 2)
 {
-    Console.Error.WriteLine("usage: example [--data-dir DIR] [--server URL] document <process> \"<window title>\" [processId] [productMajor]");
+    Console.Error.WriteLine("usage: example [--data-dir DIR] [--server URL] document <process> \"<window title>\" [processId]");
     Console.Error.WriteLine("       example [--data-dir DIR] [--server URL] day <timeline type> <yyyy-MM-dd> [key=value ...]");
     Console.Error.WriteLine("       example [--data-dir DIR] [--server URL] search <timeline type> <from> <to> [key=value ...]");
     return 2;
@@ -65,8 +65,7 @@ switch (arguments[0])
         {
             ProcessName = arguments[1],
             WindowTitle = arguments.ElementAtOrDefault(2) ?? "",
-            ProcessId = arguments.Count > 3 ? int.Parse(arguments[3]) : null,
-            ProductMajorPart = arguments.Count > 4 ? int.Parse(arguments[4]) : null
+            ProcessId = arguments.Count > 3 ? int.Parse(arguments[3]) : null
         };
         // The host asks every registered retriever in call order; the first document wins.
         var document = services.GetServices<IDocumentRetreiver>()

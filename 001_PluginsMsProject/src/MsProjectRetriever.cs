@@ -51,10 +51,10 @@ public class MsProjectRetriever : DocumentRetreiverBase
             // starting a new one.
             app = MarshalEx.GetActiveObject("MSProject.Application");
             dynamic application = ReflectionDynamicWrapperExtension.ToDynamicWrapper(app).Application;
-            dynamic activeProject = ReflectionDynamicWrapperExtension.ToDynamicWrapper(application).ActiveProject;
+            dynamic activeProject = ReflectionDynamicWrapperExtension.ToDynamicWrapper(application).ActiveProject.FullName;
 
-            // A null or empty project yields no document, and the finally block still releases the
-            // COM reference.
+            // No project, or a project with no path, yields no document, and the finally block still
+            // releases the COM reference.
             if (string.IsNullOrEmpty(activeProject))
             {
                 result = null;

@@ -108,11 +108,11 @@ public class JumpListRecentFileRetriever
    /// <returns>The Jump List name and recent file path that match or null, and the timestamp of the last use of the recent file or null.</returns>
    private (string JumpListName, string RecentFilePath, DateTime? LastUsedUtc) GetAppRecentFile(RecentFileRecord jumpListData, string firstArg)
    {
-       // Only the given list's file is re-read here, so a hit avoids scanning the whole
-       // AutomaticDestinations folder.
+       // Only the given list's file is re-read here, and its refreshed record is searched, so a
+       // hit avoids scanning the whole AutomaticDestinations folder.
        RefreshCache(jumpListData);
 
-       var entrySearchResult = FindAppRecentFile(firstArg, jumpListData);
+       var entrySearchResult = FindAppRecentFile(firstArg, _jumpListsDataCache.GetValueOrDefault(jumpListData.Name, jumpListData));
        // On a miss, every list is refreshed and searched, because the document may now be recorded
        // in a different Jump List.
        if (entrySearchResult.RecentFilePath is null)
@@ -261,7 +261,7 @@ public class JumpListRecentFileRetriever
        // With the seven-day maximum age, a file written eight days before today is skipped. A file
        // written yesterday is read unless its name is in the ignore list.
        return jumpList.LastWriteTime > Clock.System.DateTimeToday().Subtract(_jumpListMaxAge)
-           && !_filesToIgnore.Contains(jumpList.FileName);
+           && !_filesToIgnore.Contains(Path.GetFileName(jumpList.FilePath));
    }
 
    /// <summary>

@@ -153,9 +153,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                         // A timed event is kept if it overlaps the range and has a positive
                         // length. An all-day event is kept if it starts on or before the range's
-                        // shifted start day.
+                        // shifted start day and ends after it.
                         if (!(!allDayEvent && startEvent <= to && endEvent >= from && startEvent < endEvent) &&
-                            !(allDayEvent && Finkit.ManicTime.Common.DateTimeHelper.FromUnshiftedDateTime(startEvent) <= from.AsStartDate(dayStartShift)))
+                            !(allDayEvent && Finkit.ManicTime.Common.DateTimeHelper.FromUnshiftedDateTime(startEvent) <= from.AsStartDate(dayStartShift)
+                                          && Finkit.ManicTime.Common.DateTimeHelper.FromUnshiftedDateTime(endEvent) > from.AsStartDate(dayStartShift)))
                         {
                             // Skipped items are released here too, so no COM reference stays open
                             // for them.
@@ -241,6 +242,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         anEvent = InvokeMember(myEvents, "GetNext", BindingFlags.InvokeMethod, null);
                     }
 
+                    Marshal.ReleaseComObject(myEvents);
                     Marshal.ReleaseComObject(aiCalendarItems);
                     Marshal.ReleaseComObject(mAPIfolder);
                 }

@@ -74,7 +74,7 @@ namespace Plugins.FileExplorer
                     .Where(x =>
                         x.WindowHandle == application.WindowHandle &&
                         !x.IsBusy &&
-                        x.FileName.EqualsIgnoringCase("Folder") &&
+                        x.FileName.EqualsIgnoringCase("explorer.exe") &&
                         !string.IsNullOrEmpty(x.LocationUrl))
                     .Select(x => new
                         {
@@ -113,10 +113,9 @@ namespace Plugins.FileExplorer
                 // For a drive root such as "C:\" the file name is empty, so the whole path becomes
                 // the group name.
                 string directoryName = Path.GetFileName(directoryPath);
-                var virtualFolderPrefix = "StartMenu: ";
                 return new DocumentInfo
                 {
-                    DocumentGroupName = virtualFolderPrefix + (!string.IsNullOrEmpty(directoryName) ? directoryName : directoryPath)?.TrimStart('\\'),
+                    DocumentGroupName = (!string.IsNullOrEmpty(directoryName) ? directoryName : directoryPath)?.TrimStart('\\'),
                     DocumentName = directoryPath,
                     DocumentType = "Folder",
                 };

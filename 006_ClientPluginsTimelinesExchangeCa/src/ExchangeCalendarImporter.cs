@@ -27,7 +27,8 @@ public static class ExchangeCalendarImporter
 			if (timeline.Properties.TryGetValue(SecretTag.UserName, out var property2))
 			{
 				// The fetch window is widened by one day past the end. Items reaching beyond the
-				// range are clipped to from/to when they are converted.
+				// range are clipped to from/to when they are converted, and those starting after it
+				// are dropped.
 				var calendarItems = ExchangeCalendarService.GetCalendarItems((string)property2, decryptPassword((string)property), from.AddDays(0), to.AddDays(1));
 				return ExchangeHelper(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
 			}
@@ -137,8 +138,9 @@ public static class ExchangeCalendarImporter
 	}
 
 	/// <summary>
-	/// All items share one group. Timed items are clamped to [from, to]. For example, a 08:00–10:00
-	/// meeting shown in a 09:00–17:00 window yields 09:00–10:00.
+	/// All items share one group. Timed items are clamped to [from, to], and dropped when they start
+	/// at or after to. For example, a 08:00–10:00 meeting shown in a 09:00–17:00 window yields
+	/// 09:00–10:00.
 	/// </summary>
 	private static Activity[] ExchangeHelper(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarItemType[] calendarItems, DateTime from, DateTime to, TimeSpan dayStartShift)
 	{
@@ -156,6 +158,8 @@ public static class ExchangeCalendarImporter
 				// converted to local clock time.
 				if (from.GetShiftedTime(dayStartShift) != item.Start.ToClockLocalTime()) continue;
 			}
+			// Timed items that start at or after the range end, on the extra fetched day, are dropped.
+			else if (item.Start.ToClockLocalTime() >= to) continue;
 
 			var activity = getNewActivity();
 			activity.SourceId = item.ItemId.Id;

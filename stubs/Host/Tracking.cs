@@ -47,7 +47,6 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         public string WindowTitle { get; set; }
         public int? ProcessId { get; set; }
         public IntPtr WindowHandle { get; set; }
-        public int? ProductMajorPart { get; set; }
     }
 
     public class DocumentInfo
@@ -108,10 +107,6 @@ namespace Finkit.ManicTime.Common.Win32.COM
             result = _target == null || value is string || value?.GetType().IsPrimitive == true ? value : new ReflectionDynamicWrapper(value);
             return true;
         }
-
-        /// <summary>A COM object read as text gives its default member; a wrapped null gives null.</summary>
-        public static implicit operator string(ReflectionDynamicWrapper wrapper) =>
-            (string)wrapper._target?.GetType().InvokeMember("[DISPID=0]", BindingFlags.GetProperty, null, wrapper._target, null);
 
         public dynamic GetDynamicObject() => this;
     }

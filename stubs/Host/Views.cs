@@ -52,9 +52,10 @@ namespace Finkit.ManicTime.Client.Main.Views
 
         public abstract WizardModel<TState> GetNextPage();
 
-        protected virtual void OnCancel()
-        {
-        }
+        /// <summary>What the wizard window calls when the user presses its cancel button.</summary>
+        public void Cancel() => OnCancel();
+
+        protected virtual void OnCancel() => OnCloseRequested(MessageButtons.Cancel);
 
         protected void OnCloseRequested(MessageButtons result) => CloseRequested?.Invoke(result);
 

@@ -12,10 +12,10 @@ namespace Plugins.Tests;
 /// <summary>Revu documents from its recent-files data file, through the retriever the configurator registers.</summary>
 public sealed class BluebeamRevuTests : IDisposable
 {
-    // A product number of its own keeps this test's data folder apart from a real Revu's.
-    private readonly int _product = Random.Shared.Next(100_000, 900_000);
+    // A process id of its own keeps this test's data folder apart from a real Revu's.
+    private readonly int _processId = Random.Shared.Next(100_000, 900_000);
     private readonly TestHost _host = new(typeof(BluebeamRevuRetriever).Assembly);
-    private string DataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Bluebeam Software/" + _product);
+    private string DataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Bluebeam Software/" + _processId);
 
     public void Dispose()
     {
@@ -47,7 +47,7 @@ public sealed class BluebeamRevuTests : IDisposable
 
     private DocumentInfo Resolve(string title, string process = "Revu") =>
         _host.Plugins.Services.GetServices<IDocumentRetreiver>().Single()
-            .GetDocument(new ApplicationInfo { ProcessName = process, WindowTitle = title, ProductMajorPart = _product });
+            .GetDocument(new ApplicationInfo { ProcessName = process, WindowTitle = title, ProcessId = _processId });
 
     [Fact]
     public void RevuWindowTitleResolvesToTheDocumentOfTheDataFile()

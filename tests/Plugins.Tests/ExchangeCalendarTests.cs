@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using ClientPlugins.Timelines.ExchangeCalendar;
+using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
@@ -80,7 +81,12 @@ public class ExchangeCalendarTests : IAsyncLifetime
         Assert.IsType<SingleGroupActivity>(_host.Get<ITimelineEntityFactory>().Create<Activity>(timeline));
         Assert.IsType<ExchangeCalendarDayViewLoader>(sourceTypes.GetDayViewLoader(TypeName));
         Assert.IsType<ExchangeCalendarActivityFetcher>(sourceTypes.GetActivityFetcher(TypeName));
-        Assert.NotNull(sourceTypes.GetAddTimelineViewModelFactory(TypeName));
+        // With no sign-in running, cancel closes the wizard.
+        var wizard = Assert.IsType<AddExchangeCalendarSourceTimelineViewModel>(sourceTypes.GetAddTimelineViewModelFactory(TypeName)());
+        MessageButtons? closed = null;
+        wizard.CloseRequested += result => closed = result;
+        wizard.Cancel();
+        Assert.Equal(MessageButtons.Cancel, closed);
     }
 
     private async Task<(Dictionary<Timeline, DayViewLoadResult> Results, Exception Error)> LoadDay(Timeline timeline)

@@ -26,7 +26,8 @@ public class ExchangeLegacyTests : IAsyncLifetime
           { "id": "3", "subject": "Workshop", "start": "2026-12-14T15:00:00", "end": "2026-12-14T19:00:00" },
           { "id": "4", "subject": "Conference", "isAllDay": true, "start": "2026-12-14T00:00:00", "end": "2026-12-15T00:00:00" },
           { "id": "5", "subject": "Holiday", "isAllDay": true, "start": "2026-12-15T00:00:00", "end": "2026-12-16T00:00:00" },
-          { "id": "6", "subject": "Old", "start": "2026-12-12T10:00:00", "end": "2026-12-12T11:00:00" } ] } }
+          { "id": "6", "subject": "Old", "start": "2026-12-12T10:00:00", "end": "2026-12-12T11:00:00" },
+          { "id": "7", "subject": "Tomorrow", "start": "2026-12-15T10:00:00", "end": "2026-12-15T11:00:00" } ] } }
         """;
 
     private readonly TestHost _host = new(typeof(ExchangeCalendarPlugin).Assembly);

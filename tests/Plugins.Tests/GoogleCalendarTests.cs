@@ -3,6 +3,8 @@ using System.IO;
 using System.Net;
 using System.Text.Json.Nodes;
 using ClientPlugins.Timelines.GoogleCalendar;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
@@ -77,7 +79,12 @@ public sealed class GoogleCalendarTests : IAsyncLifetime
         Assert.Equal("help-add-google-timeline", Sources.GetSourceType(GoogleCalendarPlugin.SourceTypeName).HelpTopic);
         Assert.IsType<GoogleCalendarDayViewLoader>(Sources.GetDayViewLoader(GoogleCalendarPlugin.SourceTypeName));
         Assert.IsType<GoogleCalendarActivityFetcher>(Sources.GetActivityFetcher(GoogleCalendarPlugin.SourceTypeName));
-        Assert.NotNull(Sources.GetAddTimelineViewModelFactory(GoogleCalendarPlugin.SourceTypeName));
+        // With no authorization running, cancel closes the wizard.
+        var wizard = Assert.IsType<AddGoogleCalendarTimelineViewModel>(Sources.GetAddTimelineViewModelFactory(GoogleCalendarPlugin.SourceTypeName)());
+        MessageButtons? closed = null;
+        wizard.CloseRequested += result => closed = result;
+        wizard.Cancel();
+        Assert.Equal(MessageButtons.Cancel, closed);
         // What the wizard lists for the key.
         Assert.Equal(["work Work 4986E7", "team Team 16A765", "other Other 000000"],
             (await _host.Get<GoogleCalendarService>().GetCalendarList("k")).Select(c => $"{c.Id} {c.Title} {c.Color:X6}"));

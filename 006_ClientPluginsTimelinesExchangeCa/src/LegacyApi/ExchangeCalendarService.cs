@@ -29,7 +29,18 @@ public class ExchangeCalendarService
         // capped here at 10000 entries.
         calendarView.MaxEntriesReturned = 10000;
         calendarView.MaxEntriesReturnedSpecified = true;
-        return GetResults(port, calendarView);
+        // The channel is closed after the answer, or aborted when the request fails.
+        try
+        {
+            var results = GetResults(port, calendarView);
+            port.Close();
+            return results;
+        }
+        catch
+        {
+            port.Abort();
+            throw;
+        }
     }
 
     private static IEnumerable<CalendarItemType> GetResults(ExchangeServicePortTypeClient port, CalendarViewType calendarView)

@@ -294,8 +294,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             {
                 ShowCancelButton = false;
                 IsRefreshing = false;
-                // Setting tokenSource to null makes OnCancel do nothing once no sign-in is
-                // running.
+                // Setting tokenSource to null leaves OnCancel to the base behavior once no sign-in
+                // is running.
                 tokenSource = null;
             }
         }
@@ -457,8 +457,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
 
         /// <summary>
-        /// Cancel closes the wizard only while a sign-in is in progress. With no token source, it
-        /// leaves everything to the base behavior.
+        /// While a sign-in is in progress, Cancel stops it and closes the wizard. With no token
+        /// source, the base behavior closes the wizard.
         /// </summary>
         protected override void OnCancel()
         {
@@ -467,6 +467,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 tokenSource.Cancel();
                 tokenSource.Dispose();
                 OnCloseRequested(MessageButtons.Cancel);
+            }
+            else
+            {
+                base.OnCancel();
             }
         }
     }

@@ -163,7 +163,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 					? Translation.Current[Resources.NewGoogleCalendarTimelineDefaultName]
 					: State.EditedTimeline.DisplayName;
 
-				await FetchCalendarList();
+				try
+				{
+					await FetchCalendarList();
+				}
+				catch (Exception ex)
+				{
+					Error = ex;
+				}
 			}
 
 			// Authorization is only offered for new timelines; an edited timeline uses the
@@ -175,11 +182,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		{
 			IsRefreshing = true;
 			ShowCancelButton = true;
+			// A retry starts with no error, so a success after a failure is shown as one.
+			Error = null;
 
 			try
 			{
-				// A fresh source per attempt; OnCancel only acts while this is non-null, so
-				// outside an authorization Cancel does nothing here.
+				// A fresh source per attempt; OnCancel stops the authorization only while this is
+				// non-null, and outside one it leaves Cancel to the base behavior.
 				cancellationTokenSource = new CancellationTokenSource();
 				await WaitForUserCredentials(cancellationTokenSource.Token);
 			}
@@ -195,8 +204,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				ShowCancelButton = false;
 				IsRefreshing = false;
-				// Cleared so a later OnCancel does not cancel a source that has already been
-				// disposed.
+				// Disposed and cleared, so a later OnCancel does not cancel a disposed source.
+				cancellationTokenSource?.Dispose();
 				cancellationTokenSource = null;
 			}
 
@@ -251,9 +260,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				// minutes.
 				timeline.UpdateInterval = TimeSpan.FromMinutes(30);
 
-				// Assumes the calendar list has been fetched; advancing before any fetch has
-				// filled it fails here.
-				var calendarsToShow = CalendarList!.Where(u => u.IsChecked).ToArray();
+				// Without a fetched calendar list nothing is selected, which the check below rejects.
+				var calendarsToShow = CalendarList?.Where(u => u.IsChecked).ToArray() ?? [];
 
 				// An empty selection is rejected with an error and the status panel is shown
 				// again, so the user stays on the page.
@@ -290,6 +298,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				cancellationTokenSource.Cancel();
 				cancellationTokenSource.Dispose();
 				OnCloseRequested(MessageButtons.Cancel);
+			}
+			else
+			{
+				base.OnCancel();
 			}
 		}
 

@@ -38,7 +38,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
     /// <inheritdoc />
     protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
     {
-        if (!application.ProductMajorPart.HasValue)
+        if (!application.ProcessId.HasValue)
         {
             return null;
         }
@@ -51,9 +51,9 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
                 return null;
             }
 
-            UpdateRecentFilesForProcess(application.ProductMajorPart.Value);
+            UpdateRecentFilesForProcess(application.ProcessId.Value);
 
-            var fileMap = recentFilesMap.GetValueOrDefault(application.ProductMajorPart.Value);
+            var fileMap = recentFilesMap.GetValueOrDefault(application.ProcessId.Value);
             var theFile = fileMap?.GetValueOrDefault(title.TrimEnd('*'));
             if (theFile is null)
             {

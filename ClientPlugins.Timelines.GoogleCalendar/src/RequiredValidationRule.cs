@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Windows.Controls;
+using ClientPlugins.Timelines.GoogleCalendar.Properties;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 

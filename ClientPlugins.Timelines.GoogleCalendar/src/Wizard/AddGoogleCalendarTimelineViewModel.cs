@@ -16,6 +16,7 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3.Data;
+using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {

@@ -63,7 +63,7 @@ namespace Plugins.CustomTitle
             using var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             // The check runs before the buffer is allocated, so an oversized file never gets
             // loaded into memory.
-            if (fs.Length > 16 * 1024 * 1024)
+            if (fs.Length > MaxFileSize)
                 throw new InvalidDataException($"Jump List 文件过大：{fs.Length} 字节");
             var data = new byte[fs.Length];
             fs.ReadExactly(data);
@@ -76,12 +76,12 @@ namespace Plugins.CustomTitle
         {
             // Anything shorter than the 32-byte header gives an empty result rather than an
             // exception.
-            if (destList.Length < 32)
+            if (destList.Length < HeaderSize)
                 return Array.Empty<JumpListEntry>();
 
             // A version value of exactly 1 selects the older layout; any other value, including
             // newer ones, is parsed with the newer layout.
-            bool isWin10 = BinaryPrimitives.ReadInt32LittleEndian(destList) != 1;
+            bool isWin10 = BinaryPrimitives.ReadInt32LittleEndian(destList) != LegacyFormatVersion;
             // Fixed part of each entry before the path length, which sits right after it.
             int entryBase = isWin10 ? 128 : 112;
             // The newer layout ends each entry with 4 extra bytes after the path, and they must be
@@ -89,7 +89,7 @@ namespace Plugins.CustomTitle
             int trailerSize = isWin10 ? 4 : 0;
 
             var results = new List<JumpListEntry>();
-            int pos = 32;
+            int pos = HeaderSize;
 
             // Needs room for the fixed part plus the 2-byte path length; a shorter tail ends the
             // scan without error.

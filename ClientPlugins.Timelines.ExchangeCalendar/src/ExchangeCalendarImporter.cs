@@ -29,7 +29,7 @@ public static class ExchangeCalendarImporter
 				// The fetch window is widened by one day past the end. Items reaching beyond the
 				// range are clipped to from/to when they are converted, and those starting after it
 				// are dropped.
-				var calendarItems = ExchangeCalendarService.GetCalendarItems((string)property2, decryptPassword((string)property), from.AddDays(0), to.AddDays(1));
+				var calendarItems = ExchangeCalendarService.GetCalendarItems((string)property2, decryptPassword((string)property), from, to.AddDays(1));
 				return ExchangeHelper(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
 			}
 		}
@@ -37,7 +37,7 @@ public static class ExchangeCalendarImporter
 		{
 			// Blocks on the async calls with .Result, so failures surface as AggregateException
 			// and the calling thread waits for the network.
-			var calendarItemList = office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(0), to.AddDays(1), timeline).ToArrayAsync().Result;
+			var calendarItemList = office365CalenderService.GetSelectedCalendarsWithItems(from, to.AddDays(1), timeline).ToArrayAsync().Result;
 			var office365TimeZone = office365CalenderService.GetTimezoneSetting(timeline).Result;
 			// With no calendars selected, every item goes to the single "Uncategorized" group
 			// instead of one group per calendar name.

@@ -39,9 +39,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // passed on in the next step.
             app.UserTokenCache.SetAfterAccess(TokenCacheNotificationReceived);
 
-            Task<AuthenticationResult> task = app.AcquireTokenInteractive(AuthenticationConstants.GraphScopes).ExecuteAsync(cancellationToken);
-
-            AuthenticationResult authenticationResult = await task;
+            AuthenticationResult authenticationResult = await app.AcquireTokenInteractive(AuthenticationConstants.GraphScopes).ExecuteAsync(cancellationToken);
 
             _globalCredentials.SetGlobalCredentials(authenticationResult, _serializedTokenCache, MsalV3CacheFormatPrefix);
         }
@@ -77,9 +75,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 // With no cached account FirstOrDefault yields null, and MSAL then requires UI,
                 // which is caught below.
-                var task = app.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
-
-                AuthenticationResult authenticationResult = await task;
+                AuthenticationResult authenticationResult = await app.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
 
                 _globalCredentials.SetGlobalCredentials(authenticationResult, _serializedTokenCache, MsalV3CacheFormatPrefix);
             }

@@ -82,9 +82,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public async Task<Office365CalendarData[]> GetCalendars(ExchangeCalendarTimeline timeline = null)
         {
             await EnsureAuthenticatedAsync(timeline).ConfigureAwait(false);
-            var calendars = await _dataAccessApi.GetCalendars(_globCredentials.AccessToken).ConfigureAwait(false);
-
-            return calendars;
+            return await _dataAccessApi.GetCalendars(_globCredentials.AccessToken).ConfigureAwait(false);
         }
 
         public async Task<Office365CalendarViewModelItem[]> GetCalendarViewModelItems()
@@ -102,9 +100,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public async Task<Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
         {
             await EnsureAuthenticatedAsync(timeline).ConfigureAwait(false);
-            var result = await _dataAccessApi.GetCalendarTimeZoneSetting(_globCredentials.AccessToken).ConfigureAwait(false);
-
-            return result;
+            return await _dataAccessApi.GetCalendarTimeZoneSetting(_globCredentials.AccessToken).ConfigureAwait(false);
         }
 
         private async Task EnsureAuthenticatedAsync(ExchangeCalendarTimeline timeline, CancellationToken cancellationToken = default)

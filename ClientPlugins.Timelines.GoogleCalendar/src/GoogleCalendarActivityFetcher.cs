@@ -56,7 +56,7 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
         {
             // Each day is fetched with its own GetEvents call, and the timeline is cast to
             // GoogleCalendarTimeline, so any other timeline type throws here.
-            var activities = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, date.AsStartDateTime((TimeSpan)dayStartShift), date.AsEndDateTime((TimeSpan)dayStartShift));
+            var activities = _googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline)timeline).CalendarsToShow, date.AsStartDateTime(dayStartShift), date.AsEndDateTime(dayStartShift));
             // Within a day, activities are yielded latest end first, and since the method is an
             // iterator nothing is fetched until the caller enumerates it.
             foreach (var activity in activities.OrderByDescending(a => a.EndTime))

@@ -49,7 +49,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 								var startTime = calendarEvent.StartTime;
 								var endTime = calendarEvent.EndTime;
 
-								if (startTime.DateTime.FromUnshiftedDateTime() > to.AsStartDate((TimeSpan)dayStartShift) || endTime.DateTime.FromUnshiftedDateTime() < from.AsStartDate((TimeSpan)dayStartShift))
+								if (startTime.DateTime.FromUnshiftedDateTime() > to.AsStartDate(dayStartShift) || endTime.DateTime.FromUnshiftedDateTime() < from.AsStartDate(dayStartShift))
 									return false;
 
 								return true;
@@ -67,11 +67,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 							// An empty or null location adds nothing.
 							activity.DisplayName = calendarEvent.Summary + (string.IsNullOrEmpty(calendarEvent.Location) ? "" : $" ({calendarEvent.Location})");
 							activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(calendarEvent.Description);
-							activity.Group = @group;
+							activity.Group = group;
 
 							if (calendarEvent.IsAllDay)
 							{
-								activity.StartTime = @from;
+								activity.StartTime = from;
 								activity.EndTime = to;
 								activity.IsActive = false;
 							}
@@ -79,7 +79,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 							{
 								// Clips the event to the period. An event from 08:00 to 10:00,
 								// with the period 09:00 to 17:00, becomes 09:00 to 10:00.
-								activity.StartTime = @from > calendarEvent.StartTime.DateTime ? @from : calendarEvent.StartTime.DateTime;
+								activity.StartTime = from > calendarEvent.StartTime.DateTime ? from : calendarEvent.StartTime.DateTime;
 								activity.EndTime = to < calendarEvent.EndTime.DateTime ? to : calendarEvent.EndTime.DateTime;
 							}
 

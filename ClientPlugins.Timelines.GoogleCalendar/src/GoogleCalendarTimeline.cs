@@ -12,20 +12,20 @@ public class GoogleCalendarTimeline : Timeline
     public int GroupColor
     {
         get => this.GetPropertyValueOrDefault<int>("GroupColor");
-        set => this.Properties["GroupColor"] = (object) value;
+        set => this.Properties["GroupColor"] = value;
     }
 
     public string[] CalendarsToShow
     {
         // Key must match the setter's; renaming either one loses stored values.
         get => this.GetPropertyValueOrDefault<string[]>("CalendarsToShow");
-        set => this.Properties["CalendarsToShow"] = (object) value;
+        set => this.Properties["CalendarsToShow"] = value;
     }
 
     public string TimelineKey
     {
         get => this.GetPropertyValueOrDefault<string>("TimelineKey");
-        set => this.Properties["TimelineKey"] = (object) value;
+        set => this.Properties["TimelineKey"] = value;
     }
 
     public GoogleCalendarTimeline(

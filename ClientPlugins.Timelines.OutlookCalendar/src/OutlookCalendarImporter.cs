@@ -116,18 +116,16 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 foreach (OutlookCalendar calendarToImport in outlookCalendars)
                 {
-                    object mAPIfolder = null;
-
                     // A null calendar id means the default calendar folder, which is index 9 for
                     // GetDefaultFolder; otherwise the id picks an item from the folder collection.
-                    mAPIfolder = calendarToImport.OutlookCalendarId == null ? 
+                    object mAPIfolder = calendarToImport.OutlookCalendarId == null ? 
                         InvokeMember(mAPISession, "GetDefaultFolder", BindingFlags.InvokeMethod, 9) :
                         InvokeMember(mAPIfolders, "Item", BindingFlags.InvokeMethod, calendarToImport.OutlookCalendarId);
                    
                     var aiCalendarItems = InvokeMember(mAPIfolder, "Items", BindingFlags.InvokeMethod, null);
 
                     // sort calendar items
-                    InvokeMember(aiCalendarItems, "Sort", BindingFlags.InvokeMethod, ("Start"), (false));
+                    InvokeMember(aiCalendarItems, "Sort", BindingFlags.InvokeMethod, "Start", false);
                     InvokeMember(aiCalendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
 
                     var defaultGroup = getNewGroup();
@@ -291,8 +289,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var rootFolders = new List<OutlookCalendarFolder>();
                 RecurseFolders(rootFolders, string.Empty, mapiFolderCollection, 0);
 
-                Marshal.ReleaseComObject((object)mApiObject);
-                Marshal.ReleaseComObject((object)mapiFolderCollection);
+                Marshal.ReleaseComObject(mApiObject);
+                Marshal.ReleaseComObject(mapiFolderCollection);
 
                 return rootFolders;
             }

@@ -61,8 +61,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
                 return null;
             }
 
-            var revuDocumentInfo = BuildDocumentInfo(theFile);
-            return revuDocumentInfo;
+            return BuildDocumentInfo(theFile);
         }
         catch (Exception ex)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 
 namespace Plugins.CustomTitle;
 
@@ -11,43 +10,16 @@ public class CustomTitleFileWatcher
 	private readonly string _fileName;
 	private readonly string _directoryName;
 	private readonly string _baseDirectory;
-	private EventHandler _changed;
 	private FileSystemWatcher _fileWatcher;
 	private FileSystemWatcher _directoryWatcher;
 
-	public event EventHandler Changed
-	{
-		add
-		{
-			EventHandler eventHandler = _changed;
-			EventHandler comparand;
-			do
-			{
-				comparand = eventHandler;
-				EventHandler value2 = (EventHandler)Delegate.Combine(comparand, value);
-				eventHandler = Interlocked.CompareExchange(ref _changed, value2, comparand);
-			}
-			while (eventHandler != comparand);
-		}
-		remove
-		{
-			EventHandler eventHandler = _changed;
-			EventHandler comparand;
-			do
-			{
-				comparand = eventHandler;
-				EventHandler value2 = (EventHandler)Delegate.Remove(comparand, value);
-				eventHandler = Interlocked.CompareExchange(ref _changed, value2, comparand);
-			}
-			while (eventHandler != comparand);
-		}
-	}
+	public event EventHandler Changed;
 
 	public CustomTitleFileWatcher(string path)
 	{
 		_lock = new object();
 		// An empty handler means OnChanged never has to check for null.
-		_changed = (sender, e) => { };
+		Changed = (sender, e) => { };
 		this._path = path;
 		_fileName = Path.GetFileName(path);
 		_baseDirectory = Path.GetDirectoryName(path);
@@ -144,6 +116,6 @@ public class CustomTitleFileWatcher
 
 	private void OnChanged()
 	{
-		_changed(this, EventArgs.Empty);
+		Changed(this, EventArgs.Empty);
 	}
 }

@@ -95,8 +95,7 @@ public class JumpListRecentFileRetriever
    {
        RefreshCache();
 
-       var entrySearchResult = FindAppRecentFile(firstArg, [.. _jumpListsDataCache.Values]);
-       return entrySearchResult;
+       return FindAppRecentFile(firstArg, [.. _jumpListsDataCache.Values]);
    }
 
    /// <summary>
@@ -183,9 +182,7 @@ public class JumpListRecentFileRetriever
 
        // All three values are null when nothing matches, which is what the list-specific overload
        // checks to decide on its fallback.
-       var jumpListName = matchingEntry?.JumpListName;
-       var recentFilePath = matchingEntry?.RecentFileFullName;
-       return (jumpListName, recentFilePath, matchingEntry?.LastUsedUtc);
+       return (matchingEntry?.JumpListName, matchingEntry?.RecentFileFullName, matchingEntry?.LastUsedUtc);
    }
 
    /// <summary>
@@ -246,9 +243,7 @@ public class JumpListRecentFileRetriever
 
        // For a file that no longer exists, FileInfo reports a very early write time. Such a file
        // is never newer than its cached copy, and the expiry step then removes that copy.
-       var fileInfo = new FileInfo(jumpListFilePath);
-       var candidate = FileCandidate.Create(jumpListFilePath, fileInfo.LastWriteTime);
-       return new[] { candidate };
+       return new[] { FileCandidate.Create(jumpListFilePath, new FileInfo(jumpListFilePath).LastWriteTime) };
    }
 
    /// <summary>

@@ -57,8 +57,7 @@ public class MsProjectRetriever : DocumentRetreiverBase
             // releases the COM reference.
             if (string.IsNullOrEmpty(activeProject))
             {
-                result = null;
-                return result;
+                return null;
             }
 
             result = new DocumentInfo

@@ -13,12 +13,11 @@ public class ExchangeCalendarService
 
     public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password, DateTime from, DateTime to)
     {
-        Uri address = ServiceAddress;
         BasicHttpBinding binding = new BasicHttpBinding();
         // Basic credentials are sent only over HTTPS transport security.
         binding.Security.Mode = BasicHttpSecurityMode.Transport;
         binding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
-        EndpointAddress endpoint = new EndpointAddress(address);
+        EndpointAddress endpoint = new EndpointAddress(ServiceAddress);
         ExchangeServicePortTypeClient port = new ExchangeServicePortTypeClient(binding, endpoint);
         port.ClientCredentials.UserName.UserName = username;
         port.ClientCredentials.UserName.Password = password;

@@ -304,9 +304,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private async Task LoadCalendars()
         {
             var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
-            var calendarListItems = await office365CalenderService.GetCalendarViewModelItems();
-
-            CalendarList = calendarListItems;
+            CalendarList = await office365CalenderService.GetCalendarViewModelItems();
 
             // Checks the calendars saved earlier. Saved ids that are no longer in the list are
             // ignored.
@@ -420,7 +418,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             // The save runs on the UI thread through the Dispatcher because SaveConnection sets
             // bound properties and may show a message box; Task.Run only keeps the caller from
             // blocking on it.
-            var validateAndNext = Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
+            return Task.Run(() => Application.Current.Dispatcher.Invoke(() =>
             {
                 // An empty or non-numeric interval is reset to 60 before saving, so the
                 // Int32.Parse in SaveConnection only sees text that parses.
@@ -439,8 +437,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 ConnectionStatusVisible = !NoCalendarsSelectedMessageVisible;
                 return false;
             }));
-
-            return validateAndNext;
         }
 
 

@@ -149,7 +149,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			Name = Translation.Current[Resources.Name];
 			Title = Translation.Current[Resources.Name];
 
-			HelpTopic = global::Finkit.ManicTime.Common.WebTopics.HelpAddGoogleTimeline;
+			HelpTopic = WebTopics.HelpAddGoogleTimeline;
 			AuthorizeCommand = new DelegateCommand(Authorize);
 			ConnectionErrorHelpTopic = WebTopics.AuthenticationIssues;
 		}
@@ -277,11 +277,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 				if (State.EditedTimeline == null)
 				{
-					State.AddTimeline((Timeline)timeline);
+					State.AddTimeline(timeline);
 				}
 				else
 				{
-					State.UpdateTimeline((Timeline)timeline);
+					State.UpdateTimeline(timeline);
 				}
 
 				return true;

@@ -20,21 +20,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
   {
     public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
       Office365Credentials credentials,
-      Office365CalendarService office365CalenderService,
-      IPE iIpe,
+      Office365CalendarService office365CalendarService,
+      IPE localServer,
       GlobalAppSettings globalAppSettings)
     {
       this.timelineEntityFactory = timelineEntityFactory;
       this.credentials = credentials;
-      this.office365CalenderService = office365CalenderService;
-      this.iLocalServer = iIpe;
+      this.office365CalendarService = office365CalendarService;
+      this.localServer = localServer;
       this.globalAppSettings = globalAppSettings;
     }
 
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
       DefaultNodeBehavior defaultNodeBehavior)
     {
-      foreach (var activity in office365CalenderService
+      foreach (var activity in office365CalendarService
         .GetOffice365Appointments(credentials, startDate, endDate)
         .Select(
           activity => new Activity()
@@ -56,8 +56,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
     private readonly ITimelineEntityFactory timelineEntityFactory;
     private readonly Office365Credentials credentials;
-    private readonly Office365CalendarService office365CalenderService;
-    private readonly IPE iLocalServer;
+    private readonly Office365CalendarService office365CalendarService;
+    private readonly IPE localServer;
     private readonly GlobalAppSettings globalAppSettings;
   }
 }

@@ -24,14 +24,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
   {
     public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
       Office365Credentials credentials,
-      Office365CalendarService office365CalenderService,
-      IPE iIpe,
+      Office365CalendarService office365CalendarService,
+      IPE localServer,
       GlobalAppSettings globalAppSettings)
     {
       this.timelineEntityFactory = timelineEntityFactory;
       this.credentials = credentials;
-      this.office365CalenderService = office365CalenderService;
-      this.iLocalServer = iIpe;
+      this.office365CalendarService = office365CalendarService;
+      this.localServer = localServer;
       this.globalAppSettings = globalAppSettings;
     }
 
@@ -55,7 +55,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
           {
             // Unlike the activity fetcher, there is no end-time filter or sort here; appointments
             // are shown as the service returns them.
-            var activities = office365CalenderService
+            var activities = office365CalendarService
               .GetOffice365Appointments(credentials, startDate, endDate)
               .Select(
                 activity => new Activity()
@@ -82,8 +82,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
     private readonly ITimelineEntityFactory timelineEntityFactory;
     private readonly Office365Credentials credentials;
-    private readonly Office365CalendarService office365CalenderService;
-    private readonly IPE iLocalServer;
+    private readonly Office365CalendarService office365CalendarService;
+    private readonly IPE localServer;
     private readonly GlobalAppSettings globalAppSettings;
   }
 }

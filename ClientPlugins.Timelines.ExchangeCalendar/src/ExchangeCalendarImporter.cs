@@ -20,35 +20,35 @@ public static class ExchangeCalendarImporter
 	/// token path is never reached. Throws when neither credentials nor an access token are
 	/// available.
 	/// </summary>
-	public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
+	public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
 	{
-		if (timeline.Properties.TryGetValue(SecretTag.Password, out var property))
+		if (timeline.Properties.TryGetValue(SecretTag.Password, out var password))
 		{
-			if (timeline.Properties.TryGetValue(SecretTag.UserName, out var property2))
+			if (timeline.Properties.TryGetValue(SecretTag.UserName, out var userName))
 			{
 				// The fetch window is widened by one day past the end. Items reaching beyond the
 				// range are clipped to from/to when they are converted, and those starting after it
 				// are dropped.
-				var calendarItems = ExchangeCalendarService.GetCalendarItems((string)property2, decryptPassword((string)property), from, to.AddDays(1));
-				return ExchangeHelper(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
+				var calendarItems = ExchangeCalendarService.GetCalendarItems((string)userName, decryptPassword((string)password), from, to.AddDays(1));
+				return LegacyExchangeActivities(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
 			}
 		}
 		if (timeline.AccessToken != null)
 		{
 			// Blocks on the async calls with .Result, so failures surface as AggregateException
 			// and the calling thread waits for the network.
-			var calendarItemList = office365CalenderService.GetSelectedCalendarsWithItems(from, to.AddDays(1), timeline).ToArrayAsync().Result;
-			var office365TimeZone = office365CalenderService.GetTimezoneSetting(timeline).Result;
+			var calendarItemList = office365CalendarService.GetSelectedCalendarsWithItems(from, to.AddDays(1), timeline).ToArrayAsync().Result;
+			var office365TimeZone = office365CalendarService.GetTimezoneSetting(timeline).Result;
 			// With no calendars selected, every item goes to the single "Uncategorized" group
 			// instead of one group per calendar name.
-			return Office365Calendar(getNewActivity, getNewGroup, calendarItemList, from, to, dayStartShift,
+			return Office365Activities(getNewActivity, getNewGroup, calendarItemList, from, to, dayStartShift,
 				office365TimeZone, timeline.SelectedCalendars.IsNullOrEmpty());
 		}
 
 		throw new Exception("To import Exchange events either API access token or credentials should be provided.");
 	}
 
-	private static Activity[] Office365Calendar(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarWithItems[] selectedCalendars, DateTime fromDate, DateTime toDate, TimeSpan dayStartShift, Office365TimeZone timeZone, bool calendarNameToGroup)
+	private static Activity[] Office365Activities(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarWithItems[] selectedCalendars, DateTime fromDate, DateTime toDate, TimeSpan dayStartShift, Office365TimeZone timeZone, bool useUncategorizedGroup)
 	{
 		var calendarActivities = new List<Activity>();
 
@@ -57,17 +57,17 @@ public static class ExchangeCalendarImporter
 
 		for (var i = 0; i < selectedCalendars.Length; i++)
 		{
-			var calendarItem = selectedCalendars[i];
+			var calendar = selectedCalendars[i];
 			var group = getNewGroup();
-			if (calendarNameToGroup)
+			if (useUncategorizedGroup)
 			{
 				group.SetGeneratedGroup();
 			}
 			else
 			{
-				group.SetGeneratedGroup(calendarItem.CalendarData.Name, calendarItem.CalendarData.Color);
+				group.SetGeneratedGroup(calendar.CalendarData.Name, calendar.CalendarData.Color);
 			}
-			var items = calendarItem.Items;
+			var items = calendar.Items;
 			for (var j = 0; j < items.Length; j++)
 			{
 				var item = items[j];
@@ -142,7 +142,7 @@ public static class ExchangeCalendarImporter
 	/// at or after to. For example, a 08:00–10:00 meeting shown in a 09:00–17:00 window yields
 	/// 09:00–10:00.
 	/// </summary>
-	private static Activity[] ExchangeHelper(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarItemType[] calendarItems, DateTime from, DateTime to, TimeSpan dayStartShift)
+	private static Activity[] LegacyExchangeActivities(Func<Activity> getNewActivity, Func<Group> getNewGroup, CalendarItemType[] calendarItems, DateTime from, DateTime to, TimeSpan dayStartShift)
 	{
 		var group = getNewGroup();
 		group.DisplayName = AppConstants.ExchangeCalendarGroup;

@@ -66,8 +66,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
                 // Get a reference to the CalendarFolder object
-                object mAPISession = InvokeMember(objOutlook, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
-                object mAPIfolders = InvokeMember(objOutlook, "folders", BindingFlags.GetProperty, null);
+                object mapiSession = InvokeMember(objOutlook, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+                object mapiFolders = InvokeMember(objOutlook, "folders", BindingFlags.GetProperty, null);
 
                 var activities = new List<Activity>();
 
@@ -78,7 +78,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     // A category whose color has no mapping throws ArgumentOutOfRangeException,
                     // which this catch does not handle.
-                    var categories = (IEnumerable)InvokeMember(mAPISession, "Categories", BindingFlags.GetProperty, null);
+                    var categories = (IEnumerable)InvokeMember(mapiSession, "Categories", BindingFlags.GetProperty, null);
                     
                     foreach (var category in categories)
                     {
@@ -118,11 +118,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                     // A null calendar id means the default calendar folder, which is index 9 for
                     // GetDefaultFolder; otherwise the id picks an item from the folder collection.
-                    object mAPIfolder = calendarToImport.OutlookCalendarId == null ? 
-                        InvokeMember(mAPISession, "GetDefaultFolder", BindingFlags.InvokeMethod, 9) :
-                        InvokeMember(mAPIfolders, "Item", BindingFlags.InvokeMethod, calendarToImport.OutlookCalendarId);
+                    object mapiFolder = calendarToImport.OutlookCalendarId == null ? 
+                        InvokeMember(mapiSession, "GetDefaultFolder", BindingFlags.InvokeMethod, 9) :
+                        InvokeMember(mapiFolders, "Item", BindingFlags.InvokeMethod, calendarToImport.OutlookCalendarId);
                    
-                    var aiCalendarItems = InvokeMember(mAPIfolder, "Items", BindingFlags.InvokeMethod, null);
+                    var aiCalendarItems = InvokeMember(mapiFolder, "Items", BindingFlags.InvokeMethod, null);
 
                     // sort calendar items
                     InvokeMember(aiCalendarItems, "Sort", BindingFlags.InvokeMethod, "Start", false);
@@ -242,11 +242,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     Marshal.ReleaseComObject(myEvents);
                     Marshal.ReleaseComObject(aiCalendarItems);
-                    Marshal.ReleaseComObject(mAPIfolder);
+                    Marshal.ReleaseComObject(mapiFolder);
                 }
 
-                Marshal.ReleaseComObject(mAPISession);
-                Marshal.ReleaseComObject(mAPIfolders);
+                Marshal.ReleaseComObject(mapiSession);
+                Marshal.ReleaseComObject(mapiFolders);
 
                 #endregion
 
@@ -281,15 +281,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 objOutlook = Activator.CreateInstance(type);
 
                 // Get a reference to the CalendarFolder object
-                var mApiObject = objOutlook.GetType().InvokeMember("GetNamespace", BindingFlags.GetProperty,
+                var mapiSession = objOutlook.GetType().InvokeMember("GetNamespace", BindingFlags.GetProperty,
                     null, objOutlook, new object[] { });
-                var mapiFolderCollection = mApiObject.GetType().InvokeMember("folders", BindingFlags.GetProperty,
-                    null, mApiObject, new object[] { });
+                var mapiFolderCollection = mapiSession.GetType().InvokeMember("folders", BindingFlags.GetProperty,
+                    null, mapiSession, new object[] { });
 
                 var rootFolders = new List<OutlookCalendarFolder>();
                 RecurseFolders(rootFolders, string.Empty, mapiFolderCollection, 0);
 
-                Marshal.ReleaseComObject(mApiObject);
+                Marshal.ReleaseComObject(mapiSession);
                 Marshal.ReleaseComObject(mapiFolderCollection);
 
                 return rootFolders;

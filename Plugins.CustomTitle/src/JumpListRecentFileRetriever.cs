@@ -87,35 +87,35 @@ public class JumpListRecentFileRetriever
    }
    
    /// <summary>
-   /// Retrieves a recent file from all cached Jump Lists whose path contains the specified first process arg.
+   /// Retrieves a recent file from all cached Jump Lists whose path contains the specified document group name.
    /// </summary>
-   /// <param name="firstArg">First process argument to search for.</param>
+   /// <param name="documentGroupName">Document group name to search for.</param>
    /// <returns>The Jump List name and recent file path that match or null, and the timestamp of the last use of the recent file or null.</returns>
-   private (string JumpListName, string RecentFilePath, DateTime? LastUsedUtc) GetAppRecentFile(string firstArg)
+   private (string JumpListName, string RecentFilePath, DateTime? LastUsedUtc) GetAppRecentFile(string documentGroupName)
    {
        RefreshCache();
 
-       return FindAppRecentFile(firstArg, [.. _jumpListsDataCache.Values]);
+       return FindAppRecentFile(documentGroupName, [.. _jumpListsDataCache.Values]);
    }
 
    /// <summary>
-   /// Retrieves a recent file from the specified Jump List whose path contains the specified first process arg,
+   /// Retrieves a recent file from the specified Jump List whose path contains the specified document group name,
    /// falling back to all cached Jump Lists when nothing matches.
    /// </summary>
    /// <param name="jumpListData">Jump List data to search for.</param>
-   /// <param name="firstArg">First process argument to search for.</param>
+   /// <param name="documentGroupName">Document group name to search for.</param>
    /// <returns>The Jump List name and recent file path that match or null, and the timestamp of the last use of the recent file or null.</returns>
-   private (string JumpListName, string RecentFilePath, DateTime? LastUsedUtc) GetAppRecentFile(RecentFileRecord jumpListData, string firstArg)
+   private (string JumpListName, string RecentFilePath, DateTime? LastUsedUtc) GetAppRecentFile(RecentFileRecord jumpListData, string documentGroupName)
    {
        // Only the given list's file is re-read here, and its refreshed record is searched, so a
        // hit avoids scanning the whole AutomaticDestinations folder.
        RefreshCache(jumpListData);
 
-       var entrySearchResult = FindAppRecentFile(firstArg, _jumpListsDataCache.GetValueOrDefault(jumpListData.Name, jumpListData));
+       var entrySearchResult = FindAppRecentFile(documentGroupName, _jumpListsDataCache.GetValueOrDefault(jumpListData.Name, jumpListData));
        // On a miss, every list is refreshed and searched, because the document may now be recorded
        // in a different Jump List.
        if (entrySearchResult.RecentFilePath is null)
-           return GetAppRecentFile(firstArg);
+           return GetAppRecentFile(documentGroupName);
 
        return entrySearchResult;
    }
@@ -138,13 +138,13 @@ public class JumpListRecentFileRetriever
    }
 
    /// <summary>
-   /// Searches the specified Jump Lists for the most recently used file whose path contains the specified first process arg
+   /// Searches the specified Jump Lists for the most recently used file whose path contains the specified document group name
    /// and whose file name matches it.
    /// </summary>
-   /// <param name="firstArg">First process argument to search for.</param>
+   /// <param name="documentGroupName">Document group name to search for.</param>
    /// <param name="jumpListsData">Collection of <see cref="RecentFileRecord"/> to search for.</param>
    /// <returns>The Jump List name and recent file path that match or null, and the timestamp of the last use of the recent file or null.</returns>
-   private (string JumpListName, string RecentFilePath, DateTime? LastUsedUtc) FindAppRecentFile(string firstArg, params RecentFileRecord[] jumpListsData)
+   private (string JumpListName, string RecentFilePath, DateTime? LastUsedUtc) FindAppRecentFile(string documentGroupName, params RecentFileRecord[] jumpListsData)
    {
        // Entries are filtered by a cheap substring test first, then sorted newest first, so the
        // first entry whose file name passes IsMatchingPath is the most recently used match across
@@ -154,7 +154,7 @@ public class JumpListRecentFileRetriever
                l.Entries
                    .Select(e => new { JumpListEntry = e, l.Name })
            )
-           .Where(x => x.JumpListEntry.Path.Contains(firstArg, StringComparison.OrdinalIgnoreCase))
+           .Where(x => x.JumpListEntry.Path.Contains(documentGroupName, StringComparison.OrdinalIgnoreCase))
            .Select(x =>
            {
                // A path that Path.GetFileName rejects drops only that entry instead of failing the
@@ -178,7 +178,7 @@ public class JumpListRecentFileRetriever
            .Where(x => x != null)
            .OrderByDescending(x => x!.LastUsedUtc)
            .ToArray()
-           .FirstOrDefault(x => IsMatchingPath(x!.RecentFileName, firstArg));
+           .FirstOrDefault(x => IsMatchingPath(x!.RecentFileName, documentGroupName));
 
        // All three values are null when nothing matches, which is what the list-specific overload
        // checks to decide on its fallback.
@@ -197,12 +197,12 @@ public class JumpListRecentFileRetriever
        {
            // The cache is keyed by the file name without its extension, as produced by
            // FileCandidate.Create.
-           var jumpListDataIsInCache = _jumpListsDataCache.GetValueOrDefault(jumpListFileToRefresh.FileName);
-           if (jumpListDataIsInCache is not null)
+           var cachedJumpListData = _jumpListsDataCache.GetValueOrDefault(jumpListFileToRefresh.FileName);
+           if (cachedJumpListData is not null)
            {
                // A list is re-read only when its file is strictly newer than the cached copy, so
                // unchanged files cost only a timestamp check.
-               if (jumpListFileToRefresh.LastWriteTime <= jumpListDataIsInCache.LastModified)
+               if (jumpListFileToRefresh.LastWriteTime <= cachedJumpListData.LastModified)
                    continue;
            }             
 
@@ -272,24 +272,24 @@ public class JumpListRecentFileRetriever
    }
 
     /// <summary>
-    /// Checks whether the second argument starts with the first argument and is either equal to it
+    /// Checks whether the file name starts with the document group name and is either equal to it
     /// or continues with a single separator.
     /// </summary>
-    /// <param name="secondArg">Value that is checked.</param>
-    /// <param name="firstArg">Process argument to check for at the start of the second argument.</param>
-    /// <returns>Whether the second argument matches the first argument.</returns>
-    internal static bool IsMatchingPath(string? secondArg, string firstArg)
+    /// <param name="fileName">File name that is checked.</param>
+    /// <param name="documentGroupName">Document group name to check for at the start of the file name.</param>
+    /// <returns>Whether the file name matches the document group name.</returns>
+    internal static bool IsMatchingPath(string? fileName, string documentGroupName)
     {
-        // With secondArg set to the file name, firstArg "report" matches "report" and "report\x",
-        // but not "reports" or "report\a\b".
-        if (string.IsNullOrEmpty(secondArg)) return false;
-        if (!secondArg.StartsWith(firstArg, StringComparison.OrdinalIgnoreCase)) return false;
+        // A documentGroupName "report" matches the file names "report" and "report\x", but not
+        // "reports" or "report\a\b".
+        if (string.IsNullOrEmpty(fileName)) return false;
+        if (!fileName.StartsWith(documentGroupName, StringComparison.OrdinalIgnoreCase)) return false;
 
-        var remainingSecondArg = secondArg.Substring(firstArg.Length);
+        var remainingFileName = fileName.Substring(documentGroupName.Length);
         // The remainder must be either empty or start with its only backslash, so at most one
-        // extra path segment may follow firstArg.
-        if (remainingSecondArg.StartsWith(@"\") && remainingSecondArg.LastIndexOf('\\') == remainingSecondArg.IndexOf('\\') ||
-            remainingSecondArg == string.Empty)
+        // extra path segment may follow documentGroupName.
+        if (remainingFileName.StartsWith(@"\") && remainingFileName.LastIndexOf('\\') == remainingFileName.IndexOf('\\') ||
+            remainingFileName == string.Empty)
             return true;
 
         return false;

@@ -44,16 +44,16 @@ namespace Plugins.FileExplorer
 
         internal DocumentInfo GetCurrentFolderPath(ApplicationInfo application)
         {
-            object shellWindows = null;
+            object shell = null;
             try
             {
                 string directoryPath = null;
 
-                var shellWindowsType = Type.GetTypeFromProgID("Shell.Application");
-                if (shellWindowsType == null || (shellWindows = Activator.CreateInstance(shellWindowsType)) == null)
+                var shellType = Type.GetTypeFromProgID("Shell.Application");
+                if (shellType == null || (shell = Activator.CreateInstance(shellType)) == null)
                     return null;
-                dynamic shellWindowsDynamic = shellWindows;
-                var windows = shellWindowsDynamic.Windows();
+                dynamic shellDynamic = shell;
+                var windows = shellDynamic.Windows();
                 int count = windows.Count;
 
                 // Each window is read once through late-bound COM calls, so a missing member fails
@@ -124,8 +124,8 @@ namespace Plugins.FileExplorer
             {
                 // The shell object is released even when a COM call throws, including a
                 // retry-later rejection from a busy shell.
-                if (shellWindows != null)
-                    Marshal.ReleaseComObject(shellWindows);
+                if (shell != null)
+                    Marshal.ReleaseComObject(shell);
             }
 
             bool IsWindowTitle(string path)

@@ -88,8 +88,8 @@ public class JumpListTests
     [InlineData(@"report\a\b", "report", false)]
     [InlineData("my report", "report", false)]
     [InlineData(null, "report", false)]
-    public void IsMatchingPathRules(string? secondArg, string firstArg, bool expected)
+    public void IsMatchingPathRules(string? fileName, string documentGroupName, bool expected)
     {
-        Assert.Equal(expected, JumpListRecentFileRetriever.IsMatchingPath(secondArg, firstArg));
+        Assert.Equal(expected, JumpListRecentFileRetriever.IsMatchingPath(fileName, documentGroupName));
     }
 }

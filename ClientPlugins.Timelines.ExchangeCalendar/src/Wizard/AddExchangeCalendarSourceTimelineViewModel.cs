@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly ITimelineFactory timelineFactory;
         private readonly Office365Authentication authentication;
         private readonly Office365Credentials credentials;
-        private readonly Office365CalendarService office365CalenderService;
+        private readonly Office365CalendarService office365CalendarService;
 
         #endregion
 
@@ -197,12 +197,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             ITimelineFactory timelineFactory,
             Office365Credentials credentials,
             Office365Authentication authentication,
-            Office365CalendarService office365CalenderService)
+            Office365CalendarService office365CalendarService)
         {
             this.timelineFactory = timelineFactory;
             this.credentials = credentials;
             this.authentication = authentication;
-            this.office365CalenderService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
 
             Name = Translation.Current[Msg.AccountSetupWizard_Name_ExchangeCalendar];
             Title = Translation.Current[Msg.AccountSetupWizard_Name_ExchangeCalendar];
@@ -304,7 +304,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private async Task LoadCalendars()
         {
             var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
-            CalendarList = await office365CalenderService.GetCalendarViewModelItems();
+            CalendarList = await office365CalendarService.GetCalendarViewModelItems();
 
             // Checks the calendars saved earlier. Saved ids that are no longer in the list are
             // ignored.
